@@ -166,8 +166,11 @@ namespace Minedor.WelreTec.ErgoPC13
                     try { File.Delete(oldFiles[i]); } catch { }
                 }
                 string[] newFiles = Directory.GetFiles(baseDir, "WelveVo_new*.exe");
+                // The running staging copy (its --self-test or helper mode) is not its own leftover.
+                string selfPath = Path.GetFullPath(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 for (int i = 0; i < newFiles.Length; i++)
                 {
+                    if (string.Equals(Path.GetFullPath(newFiles[i]), selfPath, StringComparison.OrdinalIgnoreCase)) continue;
                     try { File.Delete(newFiles[i]); } catch { }
                 }
             }
