@@ -9,14 +9,21 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
     {
         internal static string RodarMain(Type program, params string[] args)
         {
+            int rc;
+            string texto = RodarMain(program, out rc, args);
+            Assert.Equal(0, rc);
+            return texto;
+        }
+
+        internal static string RodarMain(Type program, out int rc, params string[] args)
+        {
             TextWriter antes = Console.Out;
             var saida = new StringWriter();
             Console.SetOut(saida);
             try
             {
                 MethodInfo main = program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-                object rc = main.Invoke(null, new object[] { args });
-                Assert.Equal(0, (int)rc);
+                rc = (int)main.Invoke(null, new object[] { args });
             }
             finally { Console.SetOut(antes); }
             return saida.ToString();
