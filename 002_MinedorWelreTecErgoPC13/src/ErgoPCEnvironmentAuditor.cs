@@ -194,7 +194,7 @@ namespace Minedor.WelreTec.ErgoPC13
                     if (lin.Length == 0 || lin.StartsWith("#")) continue;
                     int posHash = lin.IndexOf('#');
                     if (posHash >= 0) lin = lin.Substring(0, posHash);
-                    if (lin.IndexOf("servidor-ergometria.example", StringComparison.OrdinalIgnoreCase) >= 0 &&
+                    if (lin.IndexOf("ponte-lan.clinica.example", StringComparison.OrdinalIgnoreCase) >= 0 &&
                         lin.IndexOf("192.168.15.198", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         return true;

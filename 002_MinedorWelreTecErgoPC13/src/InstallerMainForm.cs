@@ -146,7 +146,8 @@ namespace Minedor.WelreTec.ErgoPC13
             AddLbl(pConfig, "Servidor WelreTec:", 348, 10);
             // The default server URL is likewise repeated as a fallback in ColetarOpcoesTela and
             // ExecutarInstalacaoGui.
-            _txtServidor = AddTxt(pConfig, "http://192.168.15.198:8088", 348, 30, 290);
+            // Starts from the estacao_config.json beside the installer, or the default server.
+            _txtServidor = AddTxt(pConfig, EstacaoLocalConfig.LoadOrDefault(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "estacao_config.json")).ServidorUrl, 348, 30, 290);
 
             AddLbl(pConfig, "ID da Sala / Estacao:", 652, 10);
             _txtEstacao = AddTxt(pConfig, "SALA_ERGO_01", 652, 30, 224);
