@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Minedor.WelreTec.ErgoPC13.Testes
 {
+    [Collection("Console")]
     public class AutoUpdateTests
     {
         private static readonly Type Programa = typeof(BridgeRunnerEngine).Assembly.GetType("Minedor.WelreTec.ErgoPC13.Program");

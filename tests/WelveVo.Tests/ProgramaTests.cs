@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Minedor.WelreTec.ErgoPC13.Testes
 {
+    [Collection("Console")]
     public class ProgramaTests
     {
         internal static string RodarMain(Type program, params string[] args)
