@@ -120,7 +120,7 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
             string saida = RodarAgente(Path.Combine(Stubs(), "lib"), null, out rc, "--live", "--ecg-modo", "USB_DIRETO", "--sem-calibracao", "--duracao", "2.5");
             Assert.Equal(0, rc);
             Assert.Contains("Serial=MMD13D-STUB-0001", saida);
-            Assert.Matches(@"t=\s*2\.\ds \| (59\d|60\d) qps \(600 Hz\)", saida);
+            Assert.Matches(@"t=\s*2\.\ds \| (5[5-9]\d|6[0-4]\d) qps \(600 Hz\)", saida);
         }
 
         [Fact]

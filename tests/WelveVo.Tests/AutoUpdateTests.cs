@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using Xunit;
 
 namespace Minedor.WelreTec.ErgoPC13.Testes
@@ -103,11 +102,9 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
         [Fact]
         public void PonteSimuladaEntregaComandoDoServidorAEsteira()
         {
-            int lote = 0;
+            // O mesmo cmd_seq em toda resposta: o controlador aplica so a primeira.
             using (var srv = new ServidorTeste((rota, corpo) =>
-                Interlocked.Increment(ref lote) == 2
-                    ? "{\"ok\":true,\"quadros_processados\":60,\"esteira_comando\":{\"cmd_seq\":1,\"acao\":\"INICIAR\",\"em_marcha\":true,\"velocidade_kmh\":6.0,\"inclinacao_pct\":3}}"
-                    : "{\"ok\":true,\"quadros_processados\":60}"))
+                "{\"ok\":true,\"quadros_processados\":60,\"esteira_comando\":{\"cmd_seq\":1,\"acao\":\"INICIAR\",\"em_marcha\":true,\"velocidade_kmh\":6.0,\"inclinacao_pct\":3}}"))
             {
                 var opt = new BridgeRunOptions();
                 opt.ServidorUrl = srv.Url;
@@ -115,7 +112,7 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
                 opt.EcgModo = "USB_DIRETO";
                 opt.EsteiraModelo = "CENTURION_200";
                 opt.Simular = true;
-                opt.DuracaoSeg = 1.5;
+                opt.DuracaoSeg = 2.5;
                 opt.FcSim = 80;
                 opt.AutoUpdateLan = false;
                 var log = new System.Collections.Generic.List<string>();
@@ -125,7 +122,7 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
                 int rc = BridgeRunnerEngine.ExecutarPonteLan(opt, null, log.Add, null,
                     c => { if (c != null) controlador = c; else { alvo = MiniJsonHelper.ExtractNullableDouble(controlador.ToTelemetryJson(), "velocidade_alvo_kmh") ?? 0; emMarcha = controlador.EmMarcha; } }, null);
                 Assert.Equal(0, rc);
-                Assert.Contains(log, l => l.Contains("[ERGOMETRO] CMD #1 INICIAR"));
+                Assert.Single(log.FindAll(l => l.Contains("[ERGOMETRO] CMD #1 INICIAR")));
                 Assert.True(emMarcha);
                 Assert.Equal(6.0, alvo, 1);
                 Assert.Contains("\"formato_quadro\":\"USB_20B_600HZ\"", srv.Corpos[0]);
