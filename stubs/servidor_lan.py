@@ -16,6 +16,7 @@ import argparse
 import base64
 import hashlib
 import json
+import signal
 import sys
 import threading
 import zlib
@@ -147,10 +148,11 @@ def main():
     args = ap.parse_args()
     srv = ThreadingHTTPServer(("127.0.0.1", args.porta), Tratador)
     srv.estado = Estado(args)
+    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     log("[*] Stand-in do servidor LAN em http://127.0.0.1:%d (agente v%s)" % (args.porta, args.versao))
     try:
         srv.serve_forever()
-    except KeyboardInterrupt:
+    except (KeyboardInterrupt, SystemExit):
         pass
     finally:
         est = srv.estado
