@@ -27,8 +27,6 @@ namespace Minedor.WelreTec.ErgoPC13
         {
             Close(false);
             PortaCom = ErgoPCConstants.NormalizePortaCom(porta);
-            if (string.IsNullOrEmpty(PortaCom))
-                throw new InvalidOperationException("Porta COM do ECG serial nao informada.");
             var sp = new SerialPort(PortaCom, ErgoPCConstants.MicromedSerialBaudRate, Parity.None, 8, StopBits.One);
             sp.Handshake = Handshake.None;
             sp.ReadTimeout = 200;

@@ -144,9 +144,9 @@ namespace Minedor.WelreTec.ErgoPC13
             _txtInstallDir = AddTxt(pConfig, "C:\\Minedor\\WelreTecErgoPC", 14, 30, 320);
 
             AddLbl(pConfig, "Servidor WelreTec:", 348, 10);
-            // The default server URL is likewise repeated as a fallback in ColetarOpcoesTela and
+            // Starts from the estacao_config.json beside the installer; without it, the default
+            // server URL, which is likewise repeated as a fallback in ColetarOpcoesTela and
             // ExecutarInstalacaoGui.
-            // Starts from the estacao_config.json beside the installer, or the default server.
             _txtServidor = AddTxt(pConfig, EstacaoLocalConfig.LoadOrDefault(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "estacao_config.json")).ServidorUrl, 348, 30, 290);
 
             AddLbl(pConfig, "ID da Sala / Estacao:", 652, 10);
