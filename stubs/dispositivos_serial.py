@@ -3,7 +3,8 @@
 
 Abre dois pseudo-terminais e cria, na pasta atual, os links COM4 (ECG) e COM3 (ergometro), que o
 Mono abre como caminho relativo. Rode o agente com LD_PRELOAD=stubs/lib/libtiocm_pty.so para que o
-SerialPort consiga ligar DTR/RTS no pty.
+SerialPort consiga ligar DTR/RTS no pty. Quando o agente fecha uma porta, ela volta aos ajustes
+iniciais do script, para que a proxima abertura (ate a de paridade par) ache o pty como na primeira.
   ECG serial:  'I' -> 'I', 'E' -> 'E'; entre 'O' e 'P' envia quadros V3.0 de 14 bytes a 300/s
                (nove amostras S12 empacotadas, nibble de sequencia 0..15 no ultimo byte).
                'B' (zero) e 'C' (mux) dao a linha de base com o offset DC de cada canal, 'U' o
@@ -14,6 +15,7 @@ import argparse
 import os
 import select
 import sys
+import termios
 import time
 import tty
 
@@ -23,10 +25,20 @@ OFFSET_DC = [3, -2, 5, 1, -4, 2, 0, -1, 4]
 def abrir_pty(nome):
     mestre, escravo = os.openpty()
     tty.setraw(escravo)
+    caminho, inicial = os.ttyname(escravo), termios.tcgetattr(escravo)
+    os.close(escravo)  # sem ninguem no escravo o mestre acusa POLLHUP: assim se ve o fim de cada sessao
     if os.path.lexists(nome):
         os.remove(nome)
-    os.symlink(os.ttyname(escravo), nome)
-    return mestre, escravo
+    os.symlink(caminho, nome)
+    return mestre, (caminho, inicial)
+
+
+def restaurar(caminho, inicial):
+    # O pty guarda os ajustes da ultima sessao. De volta aos iniciais, o tcsetattr da proxima abertura
+    # muda ao menos a velocidade e nao falha quando o pty recusa a paridade (perfil CENTURION_200).
+    fd = os.open(caminho, os.O_RDWR | os.O_NOCTTY | os.O_NONBLOCK)
+    termios.tcsetattr(fd, termios.TCSANOW, inicial)
+    os.close(fd)
 
 
 def par_s12(a, b):
@@ -100,13 +112,23 @@ def main():
     ap.add_argument("--ergometro", default="COM3")
     ap.add_argument("--eletrodo-solto", type=int, default=-1, help="canal 0..8 sem pulso de 1 mV")
     args = ap.parse_args()
-    ecg_fd, _ecg_esc = abrir_pty(args.ecg)
-    erg_fd, _erg_esc = abrir_pty(args.ergometro)
+    ecg_fd, ecg_esc = abrir_pty(args.ecg)
+    erg_fd, erg_esc = abrir_pty(args.ergometro)
+    escravos, em_sessao = {ecg_fd: ecg_esc, erg_fd: erg_esc}, {ecg_fd: False, erg_fd: False}
+    sondagem = select.poll()
+    for fd in escravos:
+        sondagem.register(fd, select.POLLIN)
     ecg = EcgSerial(args.eletrodo_solto)
     print("[*] ECG serial em %s e ergometro em %s (pty)" % (args.ecg, args.ergometro), flush=True)
     try:
         while True:
-            prontos, _, _ = select.select([ecg_fd, erg_fd], [], [], 0.01)
+            eventos = dict(sondagem.poll(10))
+            prontos = [fd for fd, ev in eventos.items() if ev & select.POLLIN]
+            for fd, escravo in escravos.items():
+                livre = eventos.get(fd, 0) & select.POLLHUP
+                if livre and em_sessao[fd]:
+                    restaurar(*escravo)
+                em_sessao[fd] = not livre
             if ecg_fd in prontos:
                 try:
                     escrever(ecg_fd, ecg.receber(os.read(ecg_fd, 4096)))
@@ -121,6 +143,8 @@ def main():
                     print("[ERGOMETRO RX] " + dados.hex(" ").upper(), flush=True)
                     escrever(erg_fd, b"\x06")
             escrever(ecg_fd, ecg.devidos())
+            if not all(em_sessao.values()):
+                time.sleep(0.01)  # o POLLHUP de uma porta livre nao deixa o poll esperar
     except KeyboardInterrupt:
         pass
     finally:
