@@ -14,17 +14,23 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
     {
         private static readonly Type Programa = typeof(InstallerEngine).Assembly.GetType("Minedor.WelreTec.ErgoPC13.Program");
 
-        private static EstacaoLocalConfig Silent(string dir)
+        private static string Rodar(params string[] args)
         {
             TextWriter antes = Console.Out;
-            Console.SetOut(new StringWriter());
+            var saida = new StringWriter();
+            Console.SetOut(saida);
             try
             {
-                object rc = Programa.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] {
-                    new[] { "--silent", "--install-dir", dir, "--servidor", "http://127.0.0.1:9", "--skip-drivers", "--skip-hosts", "--skip-shortcuts" } });
+                object rc = Programa.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
                 Assert.Equal(0, (int)rc);
             }
             finally { Console.SetOut(antes); }
+            return saida.ToString();
+        }
+
+        private static EstacaoLocalConfig Silent(string dir)
+        {
+            Rodar("--silent", "--install-dir", dir, "--servidor", "http://127.0.0.1:9", "--skip-drivers", "--skip-hosts", "--skip-shortcuts");
             return EstacaoLocalConfig.LoadOrDefault(Path.Combine(dir, "estacao_config.json"));
         }
 
@@ -64,13 +70,16 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
             }
         }
 
-        [Fact]
-        public void HostsRecebeEntradaLanUmaUnicaVez()
+        /// <summary>
+        /// Roda o corpo numa pasta de rascunho montada por stubs/preparar_rascunho.sh, com o diretorio
+        /// atual, o PATH e ProgramFiles(x86) apontados para ela, como no README.
+        /// </summary>
+        private static void NoRascunho(Action<string> corpo)
         {
             string stubs = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs);
             stubs = Path.Combine(stubs, "stubs");
-            string tmp = Path.Combine(Path.GetTempPath(), "hosts_" + Guid.NewGuid().ToString("N"));
+            string tmp = Path.Combine(Path.GetTempPath(), "rascunho_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(tmp);
             string cwd = Environment.CurrentDirectory;
             string path = Environment.GetEnvironmentVariable("PATH");
@@ -80,6 +89,24 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
                     p.WaitForExit();
                 Environment.CurrentDirectory = tmp;
                 Environment.SetEnvironmentVariable("PATH", Path.Combine(tmp, "bin") + ":" + path);
+                Environment.SetEnvironmentVariable("ProgramFiles(x86)", Path.Combine(tmp, "ProgramFilesX86"));
+                corpo(tmp);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+                Environment.SetEnvironmentVariable("PATH", path);
+                Environment.SetEnvironmentVariable("ProgramFiles(x86)", null);
+                // O nome literal "C:\Windows" confunde o Directory.Delete do Mono.
+                Process.Start("rm", "-rf \"" + tmp + "\"").WaitForExit();
+            }
+        }
+
+        [Fact]
+        public void HostsRecebeEntradaLanUmaUnicaVez()
+        {
+            NoRascunho(tmp =>
+            {
                 MethodInfo hosts = typeof(InstallerEngine).GetMethod("ConfigurarHostsLan", BindingFlags.NonPublic | BindingFlags.Static);
                 var log = new List<string>();
                 Assert.True((bool)hosts.Invoke(null, new object[] { (Action<string>)log.Add }));
@@ -89,14 +116,23 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
                 string texto = File.ReadAllText(Path.Combine(tmp, "C:/Windows/System32/drivers/etc/hosts"));
                 Assert.Single(System.Text.RegularExpressions.Regex.Matches(texto, "ponte-lan\\.clinica\\.example"));
                 Assert.True(ErgoPCEnvironmentAuditor.Auditar(tmp, "http://127.0.0.1:9").HostsConfigurado);
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void DriversVaoAoDriverStoreEDepoisSaoPreservados()
+        {
+            NoRascunho(tmp =>
             {
-                Environment.CurrentDirectory = cwd;
-                Environment.SetEnvironmentVariable("PATH", path);
-                // O nome literal "C:\Windows" confunde o Directory.Delete do Mono.
-                Process.Start("rm", "-rf \"" + tmp + "\"").WaitForExit();
-            }
+                string dir = Path.Combine(tmp, "estacao");
+                string primeira = Rodar("--silent", "--install-dir", dir, "--servidor", "http://127.0.0.1:9", "--skip-hosts", "--skip-shortcuts");
+                Assert.Contains("[OK] Micromed USB ECG (MMDECG.inf) instalado no Windows Driver Store (exit=0)", primeira);
+                Assert.Contains("[OK] Micromed Centurion 300 (MMDC300.inf) instalado no Windows Driver Store (exit=0)", primeira);
+                string segunda = Rodar("--elevated-apply", "--install-usb-ecg", "--install-c300", "--install-dir", dir, "--servidor", "http://127.0.0.1:9");
+                Assert.Contains("[PRESERVADO] Driver USB ECG ja instalado (oem", segunda);
+                Assert.Contains("[PRESERVADO] Driver Centurion 300 ja instalado (oem", segunda);
+                Assert.DoesNotContain("Driver Store", segunda);
+            });
         }
     }
 }
