@@ -42,6 +42,13 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
                 try { _p.Kill(); _p.WaitForExit(2000); } catch { }
                 foreach (string l in _links) try { File.Delete(l); } catch { }
             }
+
+            /// <summary>Encerra o script e devolve o que ele imprimiu.</summary>
+            public string Encerrar()
+            {
+                Dispose();
+                return _p.StandardOutput.ReadToEnd();
+            }
         }
 
         [Fact]
@@ -95,6 +102,26 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
                 Assert.Equal(200, r.Canais[3].Delta1mVEfetivo);
                 Assert.Equal(205, r.Canais[2].Delta1mVEfetivo);
             }
+        }
+
+        [Fact]
+        public void PonteLevaComandoDoServidorAoErgometroNaPortaCom()
+        {
+            string recebido;
+            using (var srv = new ServidorTeste((rota, corpo) =>
+                "{\"ok\":true,\"esteira_comando\":{\"cmd_seq\":1,\"acao\":\"INICIAR\",\"em_marcha\":true,\"velocidade_kmh\":4,\"inclinacao_pct\":1}}"))
+            using (var aparelho = new AparelhoSerial("COM44", "COM34", ""))
+            {
+                int rc;
+                string saida = RodarAgente("", null, out rc, "--bridge", "--ecg-modo", "SOMENTE_ERGOMETRO", "--esteira-modelo", "CENTURION_200",
+                    "--esteira-com", "COM34", "--servidor", srv.Url, "--no-autoupdate", "--duracao", "2");
+                Assert.Equal(0, rc);
+                Assert.Contains("Hardware da esteira conectado na estacao", saida);
+                Assert.Contains("[ERGOMETRO] CMD #1 INICIAR", saida);
+                recebido = aparelho.Encerrar();
+            }
+            Assert.Contains("[ERGOMETRO RX]", recebido);
+            Assert.Contains("02 51 1A", recebido);
         }
 
         private static string RodarAgente(string libDir, string eletrodoSolto, out int rc, params string[] args)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace Minedor.WelreTec.ErgoPC13.Testes
@@ -99,6 +100,20 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
             finally { Directory.Delete(dir, true); }
         }
 
+        private static BridgeRunOptions OpcoesPonteSimulada(string url, string ecgModo, double duracaoSeg)
+        {
+            var opt = new BridgeRunOptions();
+            opt.ServidorUrl = url;
+            opt.EstacaoId = "SALA_T";
+            opt.EcgModo = ecgModo;
+            opt.EsteiraModelo = "CENTURION_200";
+            opt.Simular = true;
+            opt.DuracaoSeg = duracaoSeg;
+            opt.FcSim = 80;
+            opt.AutoUpdateLan = false;
+            return opt;
+        }
+
         [Fact]
         public void PonteSimuladaEntregaComandoDoServidorAEsteira()
         {
@@ -106,15 +121,7 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
             using (var srv = new ServidorTeste((rota, corpo) =>
                 "{\"ok\":true,\"quadros_processados\":60,\"esteira_comando\":{\"cmd_seq\":1,\"acao\":\"INICIAR\",\"em_marcha\":true,\"velocidade_kmh\":6.0,\"inclinacao_pct\":3}}"))
             {
-                var opt = new BridgeRunOptions();
-                opt.ServidorUrl = srv.Url;
-                opt.EstacaoId = "SALA_T";
-                opt.EcgModo = "USB_DIRETO";
-                opt.EsteiraModelo = "CENTURION_200";
-                opt.Simular = true;
-                opt.DuracaoSeg = 2.5;
-                opt.FcSim = 80;
-                opt.AutoUpdateLan = false;
+                BridgeRunOptions opt = OpcoesPonteSimulada(srv.Url, "USB_DIRETO", 2.5);
                 var log = new System.Collections.Generic.List<string>();
                 EsteiraLocalController controlador = null;
                 double alvo = 0;
@@ -128,6 +135,28 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
                 Assert.Contains("\"formato_quadro\":\"USB_20B_600HZ\"", srv.Corpos[0]);
                 Assert.Contains("\"raw_frames_z64\":\"ZLIB64:", srv.Corpos[0]);
             }
+        }
+    
+        [Fact]
+        public void WatchdogParaEsteiraEmMarchaQuandoServidorSome()
+        {
+            var parar = new ManualResetEvent(false);
+            var srv = new ServidorTeste((rota, corpo) =>
+                "{\"ok\":true,\"esteira_comando\":{\"cmd_seq\":1,\"acao\":\"INICIAR\",\"em_marcha\":true,\"velocidade_kmh\":5.0,\"inclinacao_pct\":0}}");
+            BridgeRunOptions opt = OpcoesPonteSimulada(srv.Url, "SOMENTE_ERGOMETRO", 20);
+            EsteiraLocalController controlador = null;
+            bool emMarcha = true, emergencia = false;
+            // O servidor some logo depois de por a esteira em marcha; o watchdog encerra a ponte.
+            int rc = BridgeRunnerEngine.ExecutarPonteLan(opt, parar, m =>
+                {
+                    if (m.Contains("[ERGOMETRO] CMD #1 INICIAR")) srv.Dispose();
+                    if (m.Contains("[WATCHDOG FAIL-SAFE]")) parar.Set();
+                }, null,
+                c => { if (c != null) controlador = c; else { emMarcha = controlador.EmMarcha; emergencia = controlador.EmergenciaAtiva; } }, null);
+            Assert.Equal(0, rc);
+            Assert.True(parar.WaitOne(0));
+            Assert.False(emMarcha);
+            Assert.True(emergencia);
         }
     }
 }
