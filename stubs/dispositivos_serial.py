@@ -9,6 +9,7 @@ iniciais do script, para que a proxima abertura (ate a de paridade par) ache o p
                (nove amostras S12 empacotadas, nibble de sequencia 0..15 no ultimo byte).
                'B' (zero) e 'C' (mux) dao a linha de base com o offset DC de cada canal, 'U' o
                pulso de 1 mV (+205 contagens); os demais modos dao um ECG sintetico.
+               --ecg-mudo-apos S: passados S segundos do 'O' o ECG nao manda mais quadros (cabo solto).
   Ergometro:   imprime em hex cada quadro recebido e responde 0x06 (ACK).
 """
 import argparse
@@ -48,8 +49,9 @@ def par_s12(a, b):
 
 
 class EcgSerial:
-    def __init__(self, solto):
+    def __init__(self, solto, mudo_apos):
         self.solto = solto
+        self.mudo_apos = mudo_apos
         self.modo = "S"
         self.transmitindo = False
         self.t0 = 0.0
@@ -95,7 +97,7 @@ class EcgSerial:
     def devidos(self):
         if not self.transmitindo:
             return b""
-        n = int((time.monotonic() - self.t0) * 300) - self.enviados
+        n = int(min(time.monotonic() - self.t0, self.mudo_apos) * 300) - self.enviados
         return b"".join(self.quadro() for _ in range(max(0, n)))
 
 
@@ -111,6 +113,7 @@ def main():
     ap.add_argument("--ecg", default="COM4")
     ap.add_argument("--ergometro", default="COM3")
     ap.add_argument("--eletrodo-solto", type=int, default=-1, help="canal 0..8 sem pulso de 1 mV")
+    ap.add_argument("--ecg-mudo-apos", type=float, default=float("inf"), help="segundos de fluxo ate o ECG calar")
     args = ap.parse_args()
     ecg_fd, ecg_esc = abrir_pty(args.ecg)
     erg_fd, erg_esc = abrir_pty(args.ergometro)
@@ -118,7 +121,7 @@ def main():
     sondagem = select.poll()
     for fd in escravos:
         sondagem.register(fd, select.POLLIN)
-    ecg = EcgSerial(args.eletrodo_solto)
+    ecg = EcgSerial(args.eletrodo_solto, args.ecg_mudo_apos)
     print("[*] ECG serial em %s e ergometro em %s (pty)" % (args.ecg, args.ergometro), flush=True)
     try:
         while True:

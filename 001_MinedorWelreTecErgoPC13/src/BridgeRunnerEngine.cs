@@ -349,7 +349,7 @@ namespace Minedor.WelreTec.ErgoPC13
                         bool echo;
                         if (!ErgoPCProtocolEngine.AguardarHandshakeSerial(sd, 1.5, out echo)) { log("[ERRO] ECG Serial nao respondeu ao handshake 'I' (57.600 bps, DTR/RTS ON)."); return 1; }
                         log("[*] Handshake Serial OK (echo 'E'=" + (echo ? "SIM" : "NAO") + ")");
-                        sd.Write(ErgoPCConstants.CmdModeZero, 200);
+                        ErgoPCProtocolEngine.PrepararMuxPacienteSerialSemCalibracao(sd);
                         Thread.Sleep(150);
                     }
                 }
@@ -421,6 +421,7 @@ namespace Minedor.WelreTec.ErgoPC13
         public static int ExecutarPonteLan(BridgeRunOptions opt, ManualResetEvent stopEvent, Action<string> log, Action<long, long, string, int, string, double> onStats, Action<EsteiraLocalController> onEsteiraReady, Action<string> onEsteiraStats)
         {
             string urlBase = (opt.ServidorUrl ?? "http://192.168.15.198:8088").Trim().TrimEnd('/');
+            if (string.IsNullOrEmpty(urlBase)) urlBase = "http://192.168.15.198:8088";
             string urlLan = urlBase + "/api/ergopc13/telemetria-lan";
             string modeloEsteira = ErgoPCConstants.NormalizeEsteiraModelo(opt.EsteiraModelo);
             string comEsteira = ErgoPCConstants.NormalizePortaCom(opt.EsteiraCom);
@@ -598,10 +599,12 @@ namespace Minedor.WelreTec.ErgoPC13
                         int bytesReq = (rxQ > 0) ? Math.Max(bytesPerBatch, Math.Min(16384, rxQ)) : bytesPerBatch;
                         byte[] rb = driver.Read(bytesReq, 100);
                         if (rb != null && rb.Length > 0) acquisitionBuffer.AddRange(rb);
-                        if (acquisitionBuffer.Count < bytesPerBatch) { if (stopEvent != null && stopEvent.WaitOne(12)) break; else if (stopEvent == null) Thread.Sleep(12); continue; }
+                        // Sem lote ha 0,5 s (ECG mudo, cabo solto): segue com o que houver, para a esteira e o servidor nao ficarem sem passo.
+                        bool semLoteHaMeioSegundo = (stWatchdog.ElapsedMilliseconds - timeLanOk) >= 500;
+                        if (acquisitionBuffer.Count < bytesPerBatch && !semLoteHaMeioSegundo) { if (stopEvent != null && stopEvent.WaitOne(12)) break; else if (stopEvent == null) Thread.Sleep(12); continue; }
 
                         int take = (acquisitionBuffer.Count / bytesPerFrame) * bytesPerFrame;
-                        if (take <= 0) continue;
+                        if (take <= 0 && !semLoteHaMeioSegundo) continue;
                         pacote = new byte[take];
                         acquisitionBuffer.CopyTo(0, pacote, 0, take);
                         acquisitionBuffer.RemoveRange(0, take);

@@ -124,6 +124,24 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
             Assert.Contains("02 51 1A", recebido);
         }
 
+        [Fact]
+        public void PonteComEcgMudoSegueLevandoComandosAEsteira()
+        {
+            // O ECG cala 0,3 s depois do 'O' (uns 3 lotes); o PARAR so sai a partir do 7o lote.
+            int lotes = 0;
+            using (var srv = new ServidorTeste((rota, corpo) => ++lotes <= 6
+                ? "{\"ok\":true,\"esteira_comando\":{\"cmd_seq\":1,\"acao\":\"INICIAR\",\"em_marcha\":true,\"velocidade_kmh\":4}}"
+                : "{\"ok\":true,\"esteira_comando\":{\"cmd_seq\":2,\"acao\":\"PARAR\",\"em_marcha\":false}}"))
+            using (new AparelhoSerial("COM45", "COM35", "--ecg-mudo-apos 0.3"))
+            {
+                int rc;
+                string saida = RodarAgente("", null, out rc, "--bridge", "--ecg-modo", "SERIAL_AUTO", "--ecg-com", "COM45", "--sem-calibracao",
+                    "--esteira-modelo", "CENTURION_200", "--esteira-com", "COM35", "--servidor", srv.Url, "--no-autoupdate", "--duracao", "3.5");
+                Assert.Contains("[ERGOMETRO] CMD #1 INICIAR", saida);
+                Assert.Contains("[ERGOMETRO] CMD #2 PARAR", saida);
+            }
+        }
+
         private static string RodarAgente(string libDir, string eletrodoSolto, out int rc, params string[] args)
         {
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WelveVo.exe") + "\" " + string.Join(" ", args));
@@ -148,6 +166,19 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
             Assert.Equal(0, rc);
             Assert.Contains("Serial=MMD13D-STUB-0001", saida);
             Assert.Matches(@"t=\s*2\.\ds \| (5[5-9]\d|6[0-4]\d) qps \(600 Hz\)", saida);
+        }
+
+        [Fact]
+        public void LiveSerialSemCalibracaoCapturaOSinalDoPaciente()
+        {
+            using (new AparelhoSerial("COM46", "COM36", ""))
+            {
+                int rc;
+                string saida = RodarAgente("", null, out rc, "--live", "--ecg-modo", "SERIAL_AUTO", "--ecg-com", "COM46", "--sem-calibracao", "--duracao", "2.5");
+                Assert.Equal(0, rc);
+                // No modo zero o stand-in da so a linha de base: P2P=0.
+                Assert.Matches(@"t=\s*2\.\ds \| \s*\d+ qps \(300 Hz\) \| CM5 P2P=[1-9]\d* uV", saida);
+            }
         }
 
         [Fact]
