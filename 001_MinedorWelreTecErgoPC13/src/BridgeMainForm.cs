@@ -669,19 +669,25 @@ namespace Minedor.WelreTec.ErgoPC13
         /// Audits the station on a pool thread, then applies the report on the UI thread: status
         /// cards, COM lists, first-run prefill, the summary log, and last the one-time startup
         /// update and autostart. The server URL is read before queuing because controls are
-        /// UI-only.
+        /// UI-only; a call from a worker (the end of a run) reposts itself like AppendLog.
         /// </summary>
         private void ExecutarAuditoriaAsync()
         {
+            if (this.InvokeRequired)
+            {
+                try { this.BeginInvoke(new Action(ExecutarAuditoriaAsync)); } catch { }
+                return;
+            }
             string srv = _txtServidor.Text.Trim();
             ThreadPool.QueueUserWorkItem(delegate
             {
                 ErgoPCAuditReport rep = ErgoPCEnvironmentAuditor.Auditar(_baseDir, srv);
                 // Stops if the window was closed while the audit ran, since the result has nowhere
-                // to go.
+                // to go; so does a handle destroyed meanwhile, or not yet created at startup,
+                // where BeginInvoke throws.
                 if (this.IsDisposed) return;
 
-                this.BeginInvoke(new Action(delegate
+                Action aplicar = delegate
                 {
                     string drvTxt;
                     // Driver card priority: a found WinEpcIni section whose suggested mode is not
@@ -916,13 +922,15 @@ namespace Minedor.WelreTec.ErgoPC13
                     }
 
                     // Used when the boot check was disabled, already done or the server was
-                    // offline; the autostart then happens right here on the UI thread.
+                    // offline; the autostart then happens right here on the UI thread, and as on
+                    // the pool thread above only if nothing is running by then.
                     if (_autostartBridge && !_autostartExecutado)
                     {
                         _autostartExecutado = true;
-                        AlternarPonteLan();
+                        if (!_rodando) AlternarPonteLan();
                     }
-                }));
+                };
+                try { this.BeginInvoke(aplicar); } catch { }
             });
         }
 

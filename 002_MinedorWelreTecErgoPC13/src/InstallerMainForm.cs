@@ -298,10 +298,12 @@ namespace Minedor.WelreTec.ErgoPC13
                 // probe do not freeze the window.
                 ErgoPCAuditReport rep = ErgoPCEnvironmentAuditor.Auditar(dir, srv);
 
+                // A handle destroyed meanwhile, or not yet created at startup, makes BeginInvoke
+                // throw; the report then has nowhere to go, as after a close.
                 if (this.IsDisposed) return;
                 // Every control update below happens inside this UI-thread callback, and the new
                 // report replaces _ultimoAudit in the same place.
-                this.BeginInvoke(new Action(() => {
+                Action aplicar = () => {
                     _ultimoAudit = rep;
                     _lvAudit.Items.Clear();
 
@@ -407,7 +409,8 @@ namespace Minedor.WelreTec.ErgoPC13
                     _btnReauditar.Enabled = true;
                     _btnInstalar.Text = "Instalar / Atualizar Componentes Selecionados";
                     _btnInstalar.Enabled = true;
-                }));
+                };
+                try { this.BeginInvoke(aplicar); } catch { }
             });
         }
 
@@ -544,24 +547,47 @@ namespace Minedor.WelreTec.ErgoPC13
                         UseShellExecute = true,
                         Verb = "runas"
                     };
-                    using (Process p = Process.Start(psi))
-                    {
-                        // The UI thread waits for the elevated copy to exit before reading its
-                        // log, which is then deleted; a failed delete is ignored.
-                        p.WaitForExit();
-                        if (File.Exists(resLog))
+                    Process p = Process.Start(psi);
+                    // As with the install below, both buttons stay off until the re-audit ends, and
+                    // the wait runs on a worker so the window keeps drawing the log.
+                    _btnReauditar.Enabled = false;
+                    _btnInstalar.Enabled = false;
+                    ThreadPool.QueueUserWorkItem(state => {
+                        int rc = 1;
+                        try
                         {
-                            AppendLog(File.ReadAllText(resLog, Encoding.UTF8));
-                            try { File.Delete(resLog); } catch { }
+                            using (p)
+                            {
+                                // The worker waits for the elevated copy to exit before reading
+                                // its log, which is then deleted; a failed delete is ignored.
+                                p.WaitForExit();
+                                if (File.Exists(resLog))
+                                {
+                                    AppendLog(File.ReadAllText(resLog, Encoding.UTF8));
+                                    try { File.Delete(resLog); } catch { }
+                                }
+                                rc = p.ExitCode;
+                            }
                         }
+                        catch (Exception ex)
+                        {
+                            AppendLog("[AVISO] Elevacao UAC cancelada ou falhou: " + ex.Message);
+                        }
+                        if (this.IsDisposed) return;
                         // The station is re-audited whatever the exit code; success is only
                         // announced for exit code 0.
-                        CarregarAuditoriaAsync();
-                        if (p.ExitCode == 0)
+                        try
                         {
-                            MessageBox.Show("Instalacao concluida com sucesso!", "WelreTec ErgoPC13", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            this.BeginInvoke(new Action(() => {
+                                CarregarAuditoriaAsync();
+                                if (rc == 0)
+                                {
+                                    MessageBox.Show("Instalacao concluida com sucesso!", "WelreTec ErgoPC13", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                }
+                            }));
                         }
-                    }
+                        catch { }
+                    });
                 }
                 catch (Exception ex)
                 {
@@ -572,6 +598,8 @@ namespace Minedor.WelreTec.ErgoPC13
                 return;
             }
 
+            // Re-audit stays off too: its end would enable Instalar in the middle of this install.
+            _btnReauditar.Enabled = false;
             _btnInstalar.Enabled = false;
             // Runs without elevation on a worker thread. rc starts at 1, so an exception counts as
             // failure and the success message never appears.
@@ -590,14 +618,18 @@ namespace Minedor.WelreTec.ErgoPC13
                 if (this.IsDisposed) return;
                 // The button is re-enabled and a re-audit started on the UI thread, which
                 // refreshes the rows and checkboxes after the install.
-                this.BeginInvoke(new Action(() => {
-                    _btnInstalar.Enabled = true;
-                    CarregarAuditoriaAsync();
-                    if (rc == 0)
-                    {
-                        MessageBox.Show("Instalacao concluida com sucesso!\nPasta: " + opt.InstallDir, "WelreTec ErgoPC13", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    }
-                }));
+                try
+                {
+                    this.BeginInvoke(new Action(() => {
+                        _btnInstalar.Enabled = true;
+                        CarregarAuditoriaAsync();
+                        if (rc == 0)
+                        {
+                            MessageBox.Show("Instalacao concluida com sucesso!\nPasta: " + opt.InstallDir, "WelreTec ErgoPC13", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        }
+                    }));
+                }
+                catch { }
             });
         }
 

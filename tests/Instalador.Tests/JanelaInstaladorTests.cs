@@ -28,6 +28,12 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
         }
 
         [Fact]
+        public void AuditoriaQueVoltaAntesDaJanelaExistirNaoDerrubaOProcesso()
+        {
+            Assert.Equal("sobreviveu\nrc=0", JanelaSemHandle.CriarEEsperar("Instalador_WelreTec_ErgoPC13_Estacao.exe", "InstallerMainForm", ""));
+        }
+
+        [Fact]
         public void InstalarGravaAgenteEConfigNaPastaDigitada()
         {
             string dir = Path.Combine(Path.GetTempPath(), "janela_" + Guid.NewGuid().ToString("N"));
@@ -55,6 +61,8 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
                     };
                     fecharMensagens.Start();
                     instalar.PerformClick();
+                    // Reauditar no meio da instalacao religaria Instalar ao fim da auditoria.
+                    Assert.False(Campo<Button>(form, "_btnReauditar").Enabled);
                     Esperar(() => mensagens.Count > 0);
                     Assert.Contains("[CONCLUIDO] Instalacao e auditoria finalizadas com sucesso!", Campo<TextBox>(form, "_txtLog").Text);
                     form.Close();

@@ -20,6 +20,12 @@ namespace Minedor.WelreTec.ErgoPC13.Testes
         }
 
         [Fact]
+        public void AuditoriaQueVoltaAntesDaJanelaExistirNaoDerrubaOProcesso()
+        {
+            Assert.Equal("sobreviveu\nrc=0", JanelaSemHandle.CriarEEsperar("WelveVo.exe", "BridgeMainForm", ", false, \"\", true"));
+        }
+
+        [Fact]
         public void SalvarGravaConfigDaTela()
         {
             string cfg = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "estacao_config.json");
