@@ -300,6 +300,7 @@ namespace Minedor.WelreTec.ErgoPC13
             if (info == null) { erro = "Metadados de atualizacao nulos."; return false; }
 
             string baseUrl = (servidorUrl ?? "http://192.168.15.198:8088").Trim().TrimEnd('/');
+            if (string.IsNullOrEmpty(baseUrl)) baseUrl = "http://192.168.15.198:8088";
             string rel = string.IsNullOrEmpty(info.UrlAgenteRelativa) ? "/instalador/ergopc13/agente" : info.UrlAgenteRelativa.Trim();
             string downloadUrl = (rel.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || rel.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 ? rel

@@ -149,7 +149,7 @@ namespace Minedor.WelreTec.ErgoPC13
                     adc[id] = vRaw;
                     bool s = (vRaw <= 16) || (vRaw >= 4079);
                     canalSat[id] = s;
-                    if (s) { bSat = true; saturados[id] = true; alguemSaturado = true; }
+                    if (s) bSat = true;
                 }
                 // A rejected packet, such as a 0x55 0xAA pair inside sample data, loses only its
                 // first byte, so the next scan starts one byte further on.
@@ -161,6 +161,9 @@ namespace Minedor.WelreTec.ErgoPC13
                 }
                 _buf.RemoveRange(0, 20);
                 _quadrosValidos++;
+                // Only an accepted packet joins the call-wide saturation union.
+                for (int k = 0; k < 9; k++) saturados[k] |= canalSat[k];
+                alguemSaturado |= bSat;
 
                 // uV = (ADC-2048-offset) * ganho Q20 do canal * 5
                 double[] escala = new double[9];

@@ -297,6 +297,7 @@ namespace Minedor.WelreTec.ErgoPC13
             }
 
             string baseUrl = (servidorUrl ?? "http://192.168.15.198:8088").Trim().TrimEnd('/');
+            if (string.IsNullOrEmpty(baseUrl)) baseUrl = "http://192.168.15.198:8088";
             string relativePath = string.IsNullOrEmpty(info.UrlAgenteRelativa) ? "/instalador/ergopc13/agente" : info.UrlAgenteRelativa.Trim();
             string downloadUrl = (relativePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
                                  relativePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
