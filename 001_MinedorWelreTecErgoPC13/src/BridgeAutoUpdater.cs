@@ -1,15 +1,10 @@
 using System;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.IO;
-using System.IO.Ports;
 using System.Net;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Threading;
-using System.Windows.Forms;
 
 namespace Minedor.WelreTec.ErgoPC13
 {
