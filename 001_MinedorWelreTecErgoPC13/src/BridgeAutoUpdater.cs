@@ -182,7 +182,7 @@ namespace Minedor.WelreTec.ErgoPC13
             req.Timeout = timeoutMs;
             req.ReadWriteTimeout = timeoutMs;
             req.Headers["X-Minedor-Bridge"] = "1";
-            req.Headers["X-Minedor-Agent-Version"] = "1.0.134";
+            req.Headers["X-Minedor-Agent-Version"] = ErgoPCConstants.VersaoPacote;
             if (!string.IsNullOrEmpty(token)) req.Headers["X-Session-Token"] = token;
             if (!string.IsNullOrEmpty(bridgeKey)) req.Headers["X-Minedor-Bridge-Key"] = bridgeKey;
 
@@ -201,7 +201,7 @@ namespace Minedor.WelreTec.ErgoPC13
         public static bool ConsultarServidor(string servidorUrl, string token, string bridgeKey, out BridgeAutoUpdateInfo info, out string erro)
         {
             info = new BridgeAutoUpdateInfo();
-            info.VersaoLocal = "1.0.134";
+            info.VersaoLocal = ErgoPCConstants.VersaoPacote;
             info.VersaoServidor = "";
             info.AgenteDisponivel = false;
             info.AgenteSha256 = "";
@@ -210,8 +210,8 @@ namespace Minedor.WelreTec.ErgoPC13
             info.AtualizacaoDisponivel = false;
             erro = null;
 
-            string baseUrl = (servidorUrl ?? "http://192.168.15.198:8088").Trim().TrimEnd('/');
-            if (string.IsNullOrEmpty(baseUrl)) baseUrl = "http://192.168.15.198:8088";
+            string baseUrl = (servidorUrl ?? ErgoPCConstants.DefaultServidorUrl).Trim().TrimEnd('/');
+            if (string.IsNullOrEmpty(baseUrl)) baseUrl = ErgoPCConstants.DefaultServidorUrl;
 
             try
             {
@@ -294,8 +294,8 @@ namespace Minedor.WelreTec.ErgoPC13
             erro = null;
             if (info == null) { erro = "Metadados de atualizacao nulos."; return false; }
 
-            string baseUrl = (servidorUrl ?? "http://192.168.15.198:8088").Trim().TrimEnd('/');
-            if (string.IsNullOrEmpty(baseUrl)) baseUrl = "http://192.168.15.198:8088";
+            string baseUrl = (servidorUrl ?? ErgoPCConstants.DefaultServidorUrl).Trim().TrimEnd('/');
+            if (string.IsNullOrEmpty(baseUrl)) baseUrl = ErgoPCConstants.DefaultServidorUrl;
             string rel = string.IsNullOrEmpty(info.UrlAgenteRelativa) ? "/instalador/ergopc13/agente" : info.UrlAgenteRelativa.Trim();
             string downloadUrl = (rel.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || rel.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 ? rel

@@ -135,7 +135,7 @@ namespace Minedor.WelreTec.ErgoPC13
             {
                 // Logged only when the launcher passed the version this build replaced, paired
                 // with this build's own version string.
-                AppendLog("[AUTO-UPDATE CONCLUIDO] Agente atualizado automaticamente de v" + _updatedFromVersion + " para v" + "1.0.134" + "!");
+                AppendLog("[AUTO-UPDATE CONCLUIDO] Agente atualizado automaticamente de v" + _updatedFromVersion + " para v" + ErgoPCConstants.VersaoPacote + "!");
             }
             ExecutarAuditoriaAsync();
         }
@@ -425,7 +425,7 @@ namespace Minedor.WelreTec.ErgoPC13
         /// </summary>
         private void AtualizarEstadoCampoComEcg()
         {
-            string ecgModoNorm = ErgoPCConstants.NormalizeEcgModo(Convert.ToString(_cmbEcgModo.SelectedItem ?? "SERIAL_AUTO"));
+            string ecgModoNorm = ErgoPCConstants.NormalizeEcgModo(Convert.ToString(_cmbEcgModo.SelectedItem ?? ErgoPCConstants.DefaultEcgModo));
             bool isSerial = ecgModoNorm.StartsWith("SERIAL", StringComparison.OrdinalIgnoreCase);
             _cmbEcgCom.Enabled = isSerial;
         }
@@ -468,10 +468,10 @@ namespace Minedor.WelreTec.ErgoPC13
             return new BridgeRunOptions
             {
                 ServidorUrl = _txtServidor.Text.Trim(),
-                EstacaoId = string.IsNullOrEmpty(_txtEstacao.Text.Trim()) ? "SALA_ERGO_01" : _txtEstacao.Text.Trim(),
-                EcgModo = Convert.ToString(_cmbEcgModo.SelectedItem ?? "SERIAL_AUTO"),
+                EstacaoId = string.IsNullOrEmpty(_txtEstacao.Text.Trim()) ? ErgoPCConstants.DefaultEstacaoId : _txtEstacao.Text.Trim(),
+                EcgModo = Convert.ToString(_cmbEcgModo.SelectedItem ?? ErgoPCConstants.DefaultEcgModo),
                 EcgCom = ErgoPCConstants.NormalizePortaCom(_cmbEcgCom.Text),
-                EsteiraModelo = Convert.ToString(_cmbEsteira.SelectedItem ?? "CENTURION_200"),
+                EsteiraModelo = Convert.ToString(_cmbEsteira.SelectedItem ?? ErgoPCConstants.DefaultEsteiraModelo),
                 EsteiraCom = ErgoPCConstants.NormalizePortaCom(_cmbEsteiraCom.Text),
                 SemCalibracao = !_chkCalibrar.Checked,
                 AutoUpdateLan = _chkAutoUpdate.Checked
@@ -488,10 +488,10 @@ namespace Minedor.WelreTec.ErgoPC13
             EstacaoLocalConfig cfg = new EstacaoLocalConfig
             {
                 ServidorUrl = _txtServidor.Text.Trim(),
-                EstacaoId = string.IsNullOrEmpty(_txtEstacao.Text.Trim()) ? "SALA_ERGO_01" : _txtEstacao.Text.Trim(),
-                EcgModo = Convert.ToString(_cmbEcgModo.SelectedItem ?? "SERIAL_AUTO"),
+                EstacaoId = string.IsNullOrEmpty(_txtEstacao.Text.Trim()) ? ErgoPCConstants.DefaultEstacaoId : _txtEstacao.Text.Trim(),
+                EcgModo = Convert.ToString(_cmbEcgModo.SelectedItem ?? ErgoPCConstants.DefaultEcgModo),
                 EcgPortaCom = ErgoPCConstants.NormalizePortaCom(_cmbEcgCom.Text),
-                EsteiraModelo = Convert.ToString(_cmbEsteira.SelectedItem ?? "CENTURION_200"),
+                EsteiraModelo = Convert.ToString(_cmbEsteira.SelectedItem ?? ErgoPCConstants.DefaultEsteiraModelo),
                 EsteiraPortaCom = ErgoPCConstants.NormalizePortaCom(_cmbEsteiraCom.Text),
                 AutoCalibrar1mV = _chkCalibrar.Checked,
                 AutoUpdateLan = _chkAutoUpdate.Checked
@@ -553,7 +553,7 @@ namespace Minedor.WelreTec.ErgoPC13
         /// </summary>
         private string MontarArgsRelancamentoGui(bool autostartBridge)
         {
-            string baseArgs = "--updated-from " + BridgeAutoUpdater.QuoteCliArg("1.0.134");
+            string baseArgs = "--updated-from " + BridgeAutoUpdater.QuoteCliArg(ErgoPCConstants.VersaoPacote);
             if (!autostartBridge)
             {
                 return baseArgs;
@@ -710,7 +710,7 @@ namespace Minedor.WelreTec.ErgoPC13
                     _lblCardDriver.ForeColor = (rep.DriverUsbEcgJaInstalado || (rep.WinEpcIni != null && rep.WinEpcIni.Encontrado) || (rep.ErgoControlRegistry != null && rep.ErgoControlRegistry.Encontrado)) ? Color.FromArgb(52, 211, 153) : Color.FromArgb(251, 191, 36);
 
                     // The ECG card follows the mode now on screen, so it reflects unsaved changes.
-                    string ecgModoTela = ErgoPCConstants.NormalizeEcgModo(Convert.ToString(_cmbEcgModo.SelectedItem ?? "SERIAL_AUTO"));
+                    string ecgModoTela = ErgoPCConstants.NormalizeEcgModo(Convert.ToString(_cmbEcgModo.SelectedItem ?? ErgoPCConstants.DefaultEcgModo));
                     // Checks run in this order: ergometer-only mode, a connected USB ECG device, a
                     // serial mode with a port typed, the count of free COM ports, and finally
                     // nothing found. Example: with COM3 and COM4 free, no USB device and no typed

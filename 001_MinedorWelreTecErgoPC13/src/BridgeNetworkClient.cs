@@ -65,7 +65,7 @@ namespace Minedor.WelreTec.ErgoPC13
             StringBuilder payload = new StringBuilder(1024);
             payload.Append("{");
             payload.AppendFormat("\"estacao_id\":{0},", MiniJsonHelper.Q(opt.EstacaoId));
-            payload.AppendFormat("\"versao_agente\":{0},", MiniJsonHelper.Q("1.0.134"));
+            payload.AppendFormat("\"versao_agente\":{0},", MiniJsonHelper.Q(ErgoPCConstants.VersaoPacote));
             payload.AppendFormat("\"auto_update_ativo\":{0},", MiniJsonHelper.B(opt.AutoUpdateLan));
             payload.AppendFormat("\"ecg_modo\":{0},", MiniJsonHelper.Q(emFinal));
             payload.AppendFormat("\"ecg_porta_com\":{0},", string.IsNullOrEmpty(comEcg) ? "null" : MiniJsonHelper.Q(comEcg));

@@ -26,14 +26,14 @@ namespace Minedor.WelreTec.ErgoPC13
             Dictionary<string, int> ganhos = new Dictionary<string, int>();
             for (int i = 0; i < ErgoPCConstants.PhysicalLeads9.Length; i++) {
                 string cod = ErgoPCConstants.PhysicalLeads9[i];
-                canaisUv[cod] = 0; ganhos[cod] = 200;
+                canaisUv[cod] = 0; ganhos[cod] = ErgoPCConstants.MicromedNominalDelta1mV;
             }
             canaisUv["DI"] = 35; canaisUv["DII"] = -12; canaisUv["CM5"] = 8;
             ganhos["DII"] = 250; ganhos["CM5"] = 160;
             parser.AplicarCalibracao(canaisUv, ganhos);
 
             int[] rawTest = new int[9];
-            for (int i = 0; i < 9; i++) { string cod = ErgoPCConstants.PhysicalLeads9[i]; rawTest[i] = 2048 + canaisUv[cod] + ganhos[cod]; }
+            for (int i = 0; i < 9; i++) { string cod = ErgoPCConstants.PhysicalLeads9[i]; rawTest[i] = ErgoPCConstants.MicromedAdcMidpoint + canaisUv[cod] + ganhos[cod]; }
 
             byte[] ruido = new byte[] { 0x00, 0xFF, 0x12, 0x55, 0x00 };
             byte[] quadro20B = ErgoPCProtocolEngine.SintetizarQuadro20B(rawTest);
@@ -325,7 +325,7 @@ namespace Minedor.WelreTec.ErgoPC13
 
             IErgoPCTransportDriver driver = null;
             IErgoPCFrameParser parser = null;
-            int modelHz = serial ? 300 : 600;
+            int modelHz = serial ? ErgoPCConstants.MicromedFsSerialHz : ErgoPCConstants.MicromedFsNativeHz;
 
             try
             {
@@ -395,7 +395,7 @@ namespace Minedor.WelreTec.ErgoPC13
                             qpsCounter += fs.Count;
                             bool fhSat = false;
                             for (int i = 0; i < fs.Count; i++) { DecodedErgoPCFrame f = fs[i]; int q = f.LeadsUv13[12]; if (q < minCm5) minCm5 = q; if (q > maxCm5) maxCm5 = q; if (f.SaturacaoAtiva) fhSat = true; }
-                            if (fhSat && satRecoveryTicks == 0) { satRecoveryTicks = (serial ? 300 : 600) * 9; try { driver.Write(ErgoPCConstants.CmdSatRecovery, 150); } catch { } }
+                            if (fhSat && satRecoveryTicks == 0) { satRecoveryTicks = modelHz * 9; try { driver.Write(ErgoPCConstants.CmdSatRecovery, 150); } catch { } }
                             else if (satRecoveryTicks > 0) { satRecoveryTicks = Math.Max(0, satRecoveryTicks - fs.Count); if (satRecoveryTicks == 0) { try { driver.Write(ErgoPCConstants.CmdSatNormal, 150); } catch { } } }
                         }
                     }
@@ -420,8 +420,8 @@ namespace Minedor.WelreTec.ErgoPC13
 
         public static int ExecutarPonteLan(BridgeRunOptions opt, ManualResetEvent stopEvent, Action<string> log, Action<long, long, string, int, string, double> onStats, Action<EsteiraLocalController> onEsteiraReady, Action<string> onEsteiraStats)
         {
-            string urlBase = (opt.ServidorUrl ?? "http://192.168.15.198:8088").Trim().TrimEnd('/');
-            if (string.IsNullOrEmpty(urlBase)) urlBase = "http://192.168.15.198:8088";
+            string urlBase = (opt.ServidorUrl ?? ErgoPCConstants.DefaultServidorUrl).Trim().TrimEnd('/');
+            if (string.IsNullOrEmpty(urlBase)) urlBase = ErgoPCConstants.DefaultServidorUrl;
             string urlLan = urlBase + "/api/ergopc13/telemetria-lan";
             string modeloEsteira = ErgoPCConstants.NormalizeEsteiraModelo(opt.EsteiraModelo);
             string comEsteira = ErgoPCConstants.NormalizePortaCom(opt.EsteiraCom);
@@ -429,8 +429,8 @@ namespace Minedor.WelreTec.ErgoPC13
 
             bool somenteErgo = opt.EhSomenteErgometro;
             bool serial = !somenteErgo && opt.EhSerial;
-            int modelHz = somenteErgo ? 0 : (serial ? 300 : 600);
-            int bytesPerFrame = serial ? 14 : 20;
+            int modelHz = somenteErgo ? 0 : (serial ? ErgoPCConstants.MicromedFsSerialHz : ErgoPCConstants.MicromedFsNativeHz);
+            int bytesPerFrame = serial ? ErgoPCConstants.MicromedSerialFrameBytes : ErgoPCConstants.MicromedFrameBytes;
             int bytesPerBatch = serial ? (30 * bytesPerFrame) : (60 * bytesPerFrame);
 
             if (!opt.Simular && !opt.IgnorarTravaErgoPC && !somenteErgo && ErgoPCDesktopAberto())
@@ -614,7 +614,7 @@ namespace Minedor.WelreTec.ErgoPC13
                         {
                             bool hasSat = false;
                             for (int i = 0; i < frames.Count; i++) { if (frames[i].SaturacaoAtiva) { hasSat = true; break; } }
-                            if (hasSat && satRecoveryTicks == 0) { satRecoveryTicks = (serial ? 300 : 600) * 9; try { driver.Write(ErgoPCConstants.CmdSatRecovery, 150); } catch { } }
+                            if (hasSat && satRecoveryTicks == 0) { satRecoveryTicks = modelHz * 9; try { driver.Write(ErgoPCConstants.CmdSatRecovery, 150); } catch { } }
                             else if (satRecoveryTicks > 0) { satRecoveryTicks = Math.Max(0, satRecoveryTicks - frames.Count); if (satRecoveryTicks == 0) { try { driver.Write(ErgoPCConstants.CmdSatNormal, 150); } catch { } } }
                         }
                     }
@@ -685,10 +685,10 @@ namespace Minedor.WelreTec.ErgoPC13
                                 string versaoAlvo = (MiniJsonHelper.ExtractString(autoupdJson, "versao_alvo", "") ?? "").Trim();
                                 bool forcar = MiniJsonHelper.ExtractBool(autoupdJson, "forcar_mesma_versao", false);
 
-                                if (forcar || BridgeAutoUpdater.CompareVersions(versaoAlvo, "1.0.134") > 0)
+                                if (forcar || BridgeAutoUpdater.CompareVersions(versaoAlvo, ErgoPCConstants.VersaoPacote) > 0)
                                 {
                                     BridgeAutoUpdateInfo info = new BridgeAutoUpdateInfo();
-                                    info.VersaoLocal = "1.0.134";
+                                    info.VersaoLocal = ErgoPCConstants.VersaoPacote;
                                     info.VersaoServidor = versaoAlvo;
                                     info.AgenteDisponivel = true;
                                     info.AgenteSha256 = (MiniJsonHelper.ExtractString(autoupdJson, "agente_sha256", "") ?? "").Trim().ToUpperInvariant();

@@ -286,7 +286,7 @@ namespace Minedor.WelreTec.ErgoPC13
                 // With relaunch on, the new executable starts with --updated-from and the current
                 // version so it knows it was just updated; --no-relaunch passes empty arguments
                 // and a false relaunch flag.
-                string relaunchArgs = relaunchSelf ? "--updated-from " + BridgeAutoUpdater.QuoteCliArg("1.0.134") : "";
+                string relaunchArgs = relaunchSelf ? "--updated-from " + BridgeAutoUpdater.QuoteCliArg(ErgoPCConstants.VersaoPacote) : "";
                 bool swapQueued;
                 string swapMsg;
                 // The exit code is 1 only when the swap step reports failure.
@@ -404,7 +404,7 @@ namespace Minedor.WelreTec.ErgoPC13
                             // The relaunch keeps every original argument and appends
                             // --updated-from with the current version, e.g. --bridge --ecg-com
                             // COM4 relaunches with those plus the marker.
-                            string relaunchArgs = (BridgeAutoUpdater.JoinCliArgs(args) + " --updated-from " + BridgeAutoUpdater.QuoteCliArg("1.0.134")).Trim();
+                            string relaunchArgs = (BridgeAutoUpdater.JoinCliArgs(args) + " --updated-from " + BridgeAutoUpdater.QuoteCliArg(ErgoPCConstants.VersaoPacote)).Trim();
                             bool swapQueued;
                             string swapMsg;
                             if (BridgeAutoUpdater.AplicarTrocaAtomicaOuDispararHelper(selfPath, staging, relaunchArgs, true,
@@ -442,7 +442,7 @@ namespace Minedor.WelreTec.ErgoPC13
                         relaunchList.Add(args[i]);
                     }
                     relaunchList.Add("--updated-from");
-                    relaunchList.Add("1.0.134");
+                    relaunchList.Add(ErgoPCConstants.VersaoPacote);
                     bool swapQueued;
                     string swapMsg;
                     BridgeAutoUpdater.AplicarTrocaAtomicaOuDispararHelper(selfPath, opt.PendingUpdateStagingPath,

@@ -104,7 +104,7 @@ namespace Minedor.WelreTec.ErgoPC13
             sb.AppendLine("{");
             // The auditor version is a fixed literal, so every report from this build has the same
             // value.
-            sb.AppendFormat("  \"versao_auditor\": {0},\r\n", MiniJsonHelper.Q("1.0.134"));
+            sb.AppendFormat("  \"versao_auditor\": {0},\r\n", MiniJsonHelper.Q(ErgoPCConstants.VersaoPacote));
             sb.AppendFormat("  \"machine_name\": {0},\r\n", MiniJsonHelper.Q(MachineName));
             sb.AppendFormat("  \"os_version\": {0},\r\n", MiniJsonHelper.Q(OsVersion));
             sb.AppendFormat("  \"arch_bits\": {0},\r\n", MiniJsonHelper.Q(ArchBits));
@@ -140,11 +140,11 @@ namespace Minedor.WelreTec.ErgoPC13
             sb.AppendFormat("    \"encontrado\": {0},\r\n", MiniJsonHelper.B(WinEpcIni != null && WinEpcIni.Encontrado));
             sb.AppendFormat("    \"caminho_arquivo\": {0},\r\n", MiniJsonHelper.Q(WinEpcIni != null ? WinEpcIni.CaminhoArquivo : ""));
             sb.AppendFormat("    \"ecg_porta_com\": {0},\r\n", MiniJsonHelper.Q(WinEpcIni != null ? WinEpcIni.EcgPortaCom : ""));
-            sb.AppendFormat("    \"ecg_modo_sugerido\": {0},\r\n", MiniJsonHelper.Q(WinEpcIni != null ? WinEpcIni.EcgModoSugerido : "SERIAL_AUTO"));
+            sb.AppendFormat("    \"ecg_modo_sugerido\": {0},\r\n", MiniJsonHelper.Q(WinEpcIni != null ? WinEpcIni.EcgModoSugerido : ErgoPCConstants.DefaultEcgModo));
             // The version number is written without MiniJsonHelper, as a bare JSON number, and -1
             // marks a missing settings object.
             sb.AppendFormat("    \"versao_eletro_num\": {0},\r\n", WinEpcIni != null ? WinEpcIni.VersaoEletroNum : -1);
-            sb.AppendFormat("    \"esteira_modelo_sugerido\": {0},\r\n", MiniJsonHelper.Q(WinEpcIni != null ? WinEpcIni.EsteiraModeloSugerido : "CENTURION_200"));
+            sb.AppendFormat("    \"esteira_modelo_sugerido\": {0},\r\n", MiniJsonHelper.Q(WinEpcIni != null ? WinEpcIni.EsteiraModeloSugerido : ErgoPCConstants.DefaultEsteiraModelo));
             sb.AppendFormat("    \"esteira_porta_com\": {0},\r\n", MiniJsonHelper.Q(WinEpcIni != null ? WinEpcIni.EsteiraPortaCom : ""));
             // The condition is written as null OR flag, so a missing object reports true, not
             // false.
@@ -216,7 +216,7 @@ namespace Minedor.WelreTec.ErgoPC13
 
             sb.AppendLine("  \"rede_lan\": {");
             sb.AppendFormat("    \"hosts_configurado\": {0},\r\n", MiniJsonHelper.B(HostsConfigurado));
-            sb.AppendFormat("    \"servidor_url\": {0},\r\n", MiniJsonHelper.Q(ConfigEstacaoAtual != null ? ConfigEstacaoAtual.ServidorUrl : "http://192.168.15.198:8088"));
+            sb.AppendFormat("    \"servidor_url\": {0},\r\n", MiniJsonHelper.Q(ConfigEstacaoAtual != null ? ConfigEstacaoAtual.ServidorUrl : ErgoPCConstants.DefaultServidorUrl));
             sb.AppendFormat("    \"servidor_online\": {0},\r\n", MiniJsonHelper.B(ServidorWelreTecOnline));
             // InvariantCulture keeps a period as the decimal separator on any Windows locale. On a
             // machine using a comma culture, the value would otherwise come out as "12,30", which

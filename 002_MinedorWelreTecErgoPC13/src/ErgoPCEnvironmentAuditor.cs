@@ -195,7 +195,7 @@ namespace Minedor.WelreTec.ErgoPC13
                     int posHash = lin.IndexOf('#');
                     if (posHash >= 0) lin = lin.Substring(0, posHash);
                     if (lin.IndexOf("ponte-lan.clinica.example", StringComparison.OrdinalIgnoreCase) >= 0 &&
-                        lin.IndexOf("192.168.15.198", StringComparison.OrdinalIgnoreCase) >= 0)
+                        lin.IndexOf(ErgoPCConstants.HostsIpLan, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         return true;
                     }
@@ -420,7 +420,7 @@ namespace Minedor.WelreTec.ErgoPC13
             // A null or empty install dir falls back to the default folder; otherwise it is
             // trimmed. This folder decides where ergopc_support, the agent exe and
             // estacao_config.json are looked for.
-            string targetInstall = string.IsNullOrEmpty(installDir) ? "C:\\Minedor\\WelreTecErgoPC" : installDir.Trim();
+            string targetInstall = string.IsNullOrEmpty(installDir) ? ErgoPCConstants.DefaultInstallDir : installDir.Trim();
 
             string winDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             if (string.IsNullOrEmpty(winDir)) winDir = @"C:\Windows";
@@ -665,7 +665,7 @@ namespace Minedor.WelreTec.ErgoPC13
             // Testes de rede Hosts LAN e Servidor
             rep.HostsConfigurado = CheckHostsConfigured(winDir);
 
-            string serverUrl = (rep.ConfigEstacaoAtual.ServidorUrl ?? "http://192.168.15.198:8088").TrimEnd('/') + "/api/health";
+            string serverUrl = (rep.ConfigEstacaoAtual.ServidorUrl ?? ErgoPCConstants.DefaultServidorUrl).TrimEnd('/') + "/api/health";
             try
             {
                 Stopwatch sw = Stopwatch.StartNew();

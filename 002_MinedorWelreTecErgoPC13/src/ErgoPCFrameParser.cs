@@ -65,7 +65,7 @@ namespace Minedor.WelreTec.ErgoPC13
                     if (d >= 100 && d <= 400)
                     {
                         Deltas1mV[i] = d;
-                        GainsQ20[i] = (200 << 20) / d;
+                        GainsQ20[i] = (ErgoPCConstants.MicromedNominalDelta1mV << 20) / d;
                     }
                     else
                     {
@@ -101,7 +101,7 @@ namespace Minedor.WelreTec.ErgoPC13
             bool[] saturados = new bool[9];
             bool alguemSaturado = false;
 
-            while (_buf.Count >= 20)
+            while (_buf.Count >= ErgoPCConstants.MicromedFrameBytes)
             {
                 // Resync: lookahead do prefixo 0x55 0xAA
                 int p = -1;
@@ -127,7 +127,7 @@ namespace Minedor.WelreTec.ErgoPC13
                     _bytesDescartadosResync += p;
                     _buf.RemoveRange(0, p);
                 }
-                if (_buf.Count < 20) break;
+                if (_buf.Count < ErgoPCConstants.MicromedFrameBytes) break;
 
                 int[] adc = new int[9];
                 bool[] idVisto = new bool[9];
@@ -159,7 +159,7 @@ namespace Minedor.WelreTec.ErgoPC13
                     _buf.RemoveAt(0);
                     continue;
                 }
-                _buf.RemoveRange(0, 20);
+                _buf.RemoveRange(0, ErgoPCConstants.MicromedFrameBytes);
                 _quadrosValidos++;
                 // Only an accepted packet joins the call-wide saturation union.
                 for (int k = 0; k < 9; k++) saturados[k] |= canalSat[k];
@@ -172,7 +172,7 @@ namespace Minedor.WelreTec.ErgoPC13
                     // Long arithmetic keeps the gain product from overflowing int. The division
                     // truncates before the factor of 5 is applied, so outputs move in 5 µV steps;
                     // for example, 2148 with offset 0 and unit gain gives 100 counts, or 500 µV.
-                    long diff = adc[k] - 2048 - OffsetsDc[k];
+                    long diff = adc[k] - ErgoPCConstants.MicromedAdcMidpoint - OffsetsDc[k];
                     long contrib = (diff * GainsQ20[k]) / (1L << 20);
                     escala[k] = contrib * 5.0;
                 }

@@ -34,7 +34,7 @@ namespace Minedor.WelreTec.ErgoPC13
                 // A null or short array fills the missing channels with mid-scale 2048, and
                 // out-of-range values are clamped to 0..4095 so they never spill into the index
                 // nibble.
-                int adcRaw = (adc9 != null && idx < adc9.Length) ? adc9[idx] : 2048;
+                int adcRaw = (adc9 != null && idx < adc9.Length) ? adc9[idx] : ErgoPCConstants.MicromedAdcMidpoint;
                 if (adcRaw < 0) adcRaw = 0;
                 if (adcRaw > 4095) adcRaw = 4095;
                 // Example: idx 3 with adcRaw 2048 (0x800) gives word 0x3800, stored as bytes 0x00
@@ -63,7 +63,7 @@ namespace Minedor.WelreTec.ErgoPC13
             // at 120 bpm it is 0.5 s.
             double fc = Math.Max(35.0, Math.Min(220.0, fcBpm));
             double cyc = 60.0 / fc;
-            double dt = 1.0 / 600.0;
+            double dt = 1.0 / ErgoPCConstants.MicromedFsNativeHz;
             // At 60 bpm pAmp = -min(0.145, 0.24) = -0.145 s and tAmp = min(0.22, 0.215) = 0.215 s:
             // P and T wave centres measured relative to the R peak, moving closer to it at higher
             // rates.
@@ -116,7 +116,7 @@ namespace Minedor.WelreTec.ErgoPC13
                     // Scaling is 5 µV per count around 2048, e.g. lead ii's R term 1.35*1150 =
                     // 1552.5 µV adds round(310.5) = 310 counts (310.5 rounds to even). The result
                     // is clamped to 1..4094.
-                    int ad = 2048 + (int)Math.Round(physUv[li] / 5.0);
+                    int ad = ErgoPCConstants.MicromedAdcMidpoint + (int)Math.Round(physUv[li] / 5.0);
                     if (ad < 1) ad = 1;
                     if (ad > 4094) ad = 4094;
                     adc9[li] = ad;
@@ -135,7 +135,7 @@ namespace Minedor.WelreTec.ErgoPC13
             int u = adcU12;
             if (u < 0) u = 0;
             if (u > 4095) u = 4095;
-            int s = u - 2048;
+            int s = u - ErgoPCConstants.MicromedAdcMidpoint;
             if (s < -2048) s = -2048;
             if (s > 2047) s = 2047;
             return s;
@@ -161,15 +161,15 @@ namespace Minedor.WelreTec.ErgoPC13
         {
             // Any channel missing from a null or short array is encoded as 2048, which is signed
             // 0.
-            int s0 = ClampS12FromU12(adc9 != null && adc9.Length > 0 ? adc9[0] : 2048);
-            int s1 = ClampS12FromU12(adc9 != null && adc9.Length > 1 ? adc9[1] : 2048);
-            int s2 = ClampS12FromU12(adc9 != null && adc9.Length > 2 ? adc9[2] : 2048);
-            int s3 = ClampS12FromU12(adc9 != null && adc9.Length > 3 ? adc9[3] : 2048);
-            int s4 = ClampS12FromU12(adc9 != null && adc9.Length > 4 ? adc9[4] : 2048);
-            int s5 = ClampS12FromU12(adc9 != null && adc9.Length > 5 ? adc9[5] : 2048);
-            int s6 = ClampS12FromU12(adc9 != null && adc9.Length > 6 ? adc9[6] : 2048);
-            int s7 = ClampS12FromU12(adc9 != null && adc9.Length > 7 ? adc9[7] : 2048);
-            int s8 = ClampS12FromU12(adc9 != null && adc9.Length > 8 ? adc9[8] : 2048);
+            int s0 = ClampS12FromU12(adc9 != null && adc9.Length > 0 ? adc9[0] : ErgoPCConstants.MicromedAdcMidpoint);
+            int s1 = ClampS12FromU12(adc9 != null && adc9.Length > 1 ? adc9[1] : ErgoPCConstants.MicromedAdcMidpoint);
+            int s2 = ClampS12FromU12(adc9 != null && adc9.Length > 2 ? adc9[2] : ErgoPCConstants.MicromedAdcMidpoint);
+            int s3 = ClampS12FromU12(adc9 != null && adc9.Length > 3 ? adc9[3] : ErgoPCConstants.MicromedAdcMidpoint);
+            int s4 = ClampS12FromU12(adc9 != null && adc9.Length > 4 ? adc9[4] : ErgoPCConstants.MicromedAdcMidpoint);
+            int s5 = ClampS12FromU12(adc9 != null && adc9.Length > 5 ? adc9[5] : ErgoPCConstants.MicromedAdcMidpoint);
+            int s6 = ClampS12FromU12(adc9 != null && adc9.Length > 6 ? adc9[6] : ErgoPCConstants.MicromedAdcMidpoint);
+            int s7 = ClampS12FromU12(adc9 != null && adc9.Length > 7 ? adc9[7] : ErgoPCConstants.MicromedAdcMidpoint);
+            int s8 = ClampS12FromU12(adc9 != null && adc9.Length > 8 ? adc9[8] : ErgoPCConstants.MicromedAdcMidpoint);
 
             byte[] buf = new byte[14];
             PackPairS12(buf, 0, s0, s1);
@@ -193,7 +193,7 @@ namespace Minedor.WelreTec.ErgoPC13
             // advances 1/300 s per frame and each frame is 14 bytes.
             double fc = Math.Max(35.0, Math.Min(220.0, fcBpm));
             double cyc = 60.0 / fc;
-            double dt = 1.0 / 300.0;
+            double dt = 1.0 / ErgoPCConstants.MicromedFsSerialHz;
             double pAmp = -Math.Min(0.145, cyc * 0.24);
             double tAmp = Math.Min(0.22, 0.13 + 0.085 * cyc);
             double stComp = -stDepressaoMm * 100.0;
@@ -229,7 +229,7 @@ namespace Minedor.WelreTec.ErgoPC13
                 double[] physUv = { i, base0, ii, iii, avr, avl, avf, v1, v2 };
                 for (int li = 0; li < 9; li++)
                 {
-                    int ad = 2048 + (int)Math.Round(physUv[li] / 5.0);
+                    int ad = ErgoPCConstants.MicromedAdcMidpoint + (int)Math.Round(physUv[li] / 5.0);
                     if (ad < 1) ad = 1;
                     if (ad > 4094) ad = 4094;
                     adc9[li] = ad;
@@ -544,7 +544,7 @@ namespace Minedor.WelreTec.ErgoPC13
             {
                 long suma = 0;
                 for (int j = 0; j < zero.Count; j++)
-                    suma += zero[j][k] - 2048;
+                    suma += zero[j][k] - ErgoPCConstants.MicromedAdcMidpoint;
                 baseZero[k] = (int)(suma / zero.Count);
             }
 
@@ -582,12 +582,12 @@ namespace Minedor.WelreTec.ErgoPC13
                 int offsetDc = baseZero[k];
                 long linhaBaseSuma = 0;
                 for (int j = 0; j < baseline.Count; j++)
-                    linhaBaseSuma += baseline[j][k] - 2048 - offsetDc;
+                    linhaBaseSuma += baseline[j][k] - ErgoPCConstants.MicromedAdcMidpoint - offsetDc;
                 int linhaBase = baseline.Count > 0 ? (int)(linhaBaseSuma / baseline.Count) : 0;
 
                 long cal1mvSuma = 0;
                 for (int j = 0; j < cal1mv.Count; j++)
-                    cal1mvSuma += cal1mv[j][k] - 2048 - offsetDc;
+                    cal1mvSuma += cal1mv[j][k] - ErgoPCConstants.MicromedAdcMidpoint - offsetDc;
                 int nivel1mV = cal1mv.Count > 0 ? (int)(cal1mvSuma / cal1mv.Count) : 0;
 
                 // Either polarity of the pulse is accepted. Example: base 10 and level 210 gives
@@ -716,7 +716,7 @@ namespace Minedor.WelreTec.ErgoPC13
             {
                 long suma = 0;
                 for (int j = 0; j < zero.Count; j++)
-                    suma += zero[j][k] - 2048;
+                    suma += zero[j][k] - ErgoPCConstants.MicromedAdcMidpoint;
                 offsets[k] = (int)(suma / zero.Count);
             }
 
@@ -748,12 +748,12 @@ namespace Minedor.WelreTec.ErgoPC13
                 int offsetDc = offsets[k];
                 long baseSuma = 0;
                 for (int j = 0; j < baseline.Count; j++)
-                    baseSuma += baseline[j][k] - 2048 - offsetDc;
+                    baseSuma += baseline[j][k] - ErgoPCConstants.MicromedAdcMidpoint - offsetDc;
                 int baselineMedio = baseline.Count > 0 ? (int)(baseSuma / baseline.Count) : 0;
 
                 long calSuma = 0;
                 for (int j = 0; j < cal1mv.Count; j++)
-                    calSuma += cal1mv[j][k] - 2048 - offsetDc;
+                    calSuma += cal1mv[j][k] - ErgoPCConstants.MicromedAdcMidpoint - offsetDc;
                 int calMedio = cal1mv.Count > 0 ? (int)(calSuma / cal1mv.Count) : 0;
                 // The expected excursion is -base - level. Example: base 5 and level -205 gives
                 // 200. Base 5 and level 205 gives -210, which is out of range, so |205 - 5| = 200

@@ -112,7 +112,7 @@ namespace Minedor.WelreTec.ErgoPC13
                     if (d >= 100 && d <= 400)
                     {
                         Deltas1mV[i] = d;
-                        GainsQ20[i] = (200 << 20) / d;
+                        GainsQ20[i] = (ErgoPCConstants.MicromedNominalDelta1mV << 20) / d;
                     }
                     else
                     {
@@ -144,7 +144,7 @@ namespace Minedor.WelreTec.ErgoPC13
 
         private bool TentarSincronizar()
         {
-            const int PKT = 14;
+            const int PKT = ErgoPCConstants.MicromedSerialFrameBytes;
             // At least five whole packets must be buffered, and maxOff leaves five packets after
             // every offset tried, so each test sees at least five sequence nibbles.
             int need = PKT * 5;
@@ -260,7 +260,7 @@ namespace Minedor.WelreTec.ErgoPC13
             if (chunk == null || chunk.Length == 0) return saida;
 
             _buf.AddRange(chunk);
-            const int PKT = 14;
+            const int PKT = ErgoPCConstants.MicromedSerialFrameBytes;
             bool[] saturados = new bool[9];
             bool alguemSaturado = false;
 
@@ -320,7 +320,7 @@ namespace Minedor.WelreTec.ErgoPC13
                 {
                     // Sign extension plus 2048 maps the signed sample onto 0..4095 with zero at
                     // 2048: 0x000 gives 2048, 0xFFF gives 2047 and 0x800 gives 0.
-                    int v = SignExtend12(adc[i]) + 2048;
+                    int v = SignExtend12(adc[i]) + ErgoPCConstants.MicromedAdcMidpoint;
                     if (v < 0) v = 0;
                     if (v > 4095) v = 4095;
                     raw[i] = v;
@@ -337,7 +337,7 @@ namespace Minedor.WelreTec.ErgoPC13
                 {
                     // For example, raw 1948 with offset 0 and delta 400 (gain 524288) gives -100 *
                     // 524288 / 1048576 = -50 counts, or -250 µV.
-                    long diff = raw[k] - 2048 - OffsetsDc[k];
+                    long diff = raw[k] - ErgoPCConstants.MicromedAdcMidpoint - OffsetsDc[k];
                     long contrib = (diff * GainsQ20[k]) / (1L << 20);
                     escala[k] = contrib * 5.0;
                 }

@@ -187,7 +187,7 @@ namespace Minedor.WelreTec.ErgoPC13
             req.Timeout = timeoutMs;
             req.ReadWriteTimeout = timeoutMs;
             req.Headers["X-Minedor-Bridge"] = "1";
-            req.Headers["X-Minedor-Agent-Version"] = "1.0.134";
+            req.Headers["X-Minedor-Agent-Version"] = ErgoPCConstants.VersaoPacote;
             if (!string.IsNullOrEmpty(token))
             {
                 req.Headers["X-Session-Token"] = token;
@@ -213,7 +213,7 @@ namespace Minedor.WelreTec.ErgoPC13
         public static bool ConsultarServidor(string servidorUrl, string token, string bridgeKey, out BridgeAutoUpdateInfo info, out string erro)
         {
             info = new BridgeAutoUpdateInfo();
-            info.VersaoLocal = "1.0.134";
+            info.VersaoLocal = ErgoPCConstants.VersaoPacote;
             info.VersaoServidor = "";
             info.AgenteDisponivel = false;
             info.AgenteSha256 = "";
@@ -222,8 +222,8 @@ namespace Minedor.WelreTec.ErgoPC13
             info.AtualizacaoDisponivel = false;
             erro = null;
 
-            string baseUrl = (servidorUrl ?? "http://192.168.15.198:8088").Trim().TrimEnd('/');
-            if (string.IsNullOrEmpty(baseUrl)) baseUrl = "http://192.168.15.198:8088";
+            string baseUrl = (servidorUrl ?? ErgoPCConstants.DefaultServidorUrl).Trim().TrimEnd('/');
+            if (string.IsNullOrEmpty(baseUrl)) baseUrl = ErgoPCConstants.DefaultServidorUrl;
 
             try
             {
@@ -296,8 +296,8 @@ namespace Minedor.WelreTec.ErgoPC13
                 return false;
             }
 
-            string baseUrl = (servidorUrl ?? "http://192.168.15.198:8088").Trim().TrimEnd('/');
-            if (string.IsNullOrEmpty(baseUrl)) baseUrl = "http://192.168.15.198:8088";
+            string baseUrl = (servidorUrl ?? ErgoPCConstants.DefaultServidorUrl).Trim().TrimEnd('/');
+            if (string.IsNullOrEmpty(baseUrl)) baseUrl = ErgoPCConstants.DefaultServidorUrl;
             string relativePath = string.IsNullOrEmpty(info.UrlAgenteRelativa) ? "/instalador/ergopc13/agente" : info.UrlAgenteRelativa.Trim();
             string downloadUrl = (relativePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
                                  relativePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
@@ -477,12 +477,12 @@ namespace Minedor.WelreTec.ErgoPC13
 
         public InstallerExecutionOptions()
         {
-            InstallDir = "C:\\Minedor\\WelreTecErgoPC";
-            ServidorUrl = "http://192.168.15.198:8088";
-            EstacaoId = "SALA_ERGO_01";
-            EcgModo = "SERIAL_AUTO";
+            InstallDir = ErgoPCConstants.DefaultInstallDir;
+            ServidorUrl = ErgoPCConstants.DefaultServidorUrl;
+            EstacaoId = ErgoPCConstants.DefaultEstacaoId;
+            EcgModo = ErgoPCConstants.DefaultEcgModo;
             EcgCom = "";
-            EsteiraModelo = "CENTURION_200";
+            EsteiraModelo = ErgoPCConstants.DefaultEsteiraModelo;
             EsteiraCom = "";
             InstallDriverUsbEcg = true;
             InstallDriverCenturion300 = true;

@@ -46,7 +46,7 @@ namespace Minedor.WelreTec.ErgoPC13
         /// When true, no bytes are written and PassoExecucaoLocked ramps the readings itself.
         /// </summary>
         private bool _simulada;
-        private string _modelo = "CENTURION_200";
+        private string _modelo = ErgoPCConstants.DefaultEsteiraModelo;
         private string _portaCom = "";
         /// <summary>
         /// Values set by this class: DESCONECTADA, PARADA, EM_MARCHA, DESACELERANDO and EMERGENCIA.

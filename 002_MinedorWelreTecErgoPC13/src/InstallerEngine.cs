@@ -274,7 +274,7 @@ namespace Minedor.WelreTec.ErgoPC13
                 if (content.Length > 0 && !content.EndsWith("\n")) sb.AppendLine();
                 sb.AppendLine();
                 sb.AppendLine("# Clinica Minedor WelreTec - Roteamento Direto LAN Gigabit (Zero Hairpin NAT)");
-                sb.AppendLine(string.Format("{0}    {1}", "192.168.15.198", "ponte-lan.clinica.example"));
+                sb.AppendLine(string.Format("{0}    {1}", ErgoPCConstants.HostsIpLan, "ponte-lan.clinica.example"));
                 // The file is written back with the same system default encoding it was read with.
                 File.WriteAllText(hostsPath, sb.ToString(), Encoding.Default);
 
@@ -283,7 +283,7 @@ namespace Minedor.WelreTec.ErgoPC13
                 // The exit code of the DNS cache flush is ignored. Success is logged once the file
                 // write has succeeded.
                 RunProcessCapture("ipconfig.exe", "/flushdns", out outX);
-                log(string.Format("  [OK] Rota LAN {0} -> {1} adicionada ao hosts e cache DNS limpo.", "ponte-lan.clinica.example", "192.168.15.198"));
+                log(string.Format("  [OK] Rota LAN {0} -> {1} adicionada ao hosts e cache DNS limpo.", "ponte-lan.clinica.example", ErgoPCConstants.HostsIpLan));
                 return true;
             }
             catch (Exception ex) { log("  [ERRO] Falha ao atualizar arquivo hosts: " + ex.Message); return false; }

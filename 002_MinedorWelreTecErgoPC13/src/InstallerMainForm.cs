@@ -141,7 +141,7 @@ namespace Minedor.WelreTec.ErgoPC13
             AddLbl(pConfig, "Pasta do Agente WelreTec:", 14, 10);
             // This default folder is repeated as the fallback in ColetarOpcoesTela,
             // ExecutarInstalacaoGui and AbrirAgenteInstalado; change all of them together.
-            _txtInstallDir = AddTxt(pConfig, "C:\\Minedor\\WelreTecErgoPC", 14, 30, 320);
+            _txtInstallDir = AddTxt(pConfig, ErgoPCConstants.DefaultInstallDir, 14, 30, 320);
 
             AddLbl(pConfig, "Servidor WelreTec:", 348, 10);
             // Starts from the estacao_config.json beside the installer; without it, the default
@@ -150,7 +150,7 @@ namespace Minedor.WelreTec.ErgoPC13
             _txtServidor = AddTxt(pConfig, EstacaoLocalConfig.LoadOrDefault(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "estacao_config.json")).ServidorUrl, 348, 30, 290);
 
             AddLbl(pConfig, "ID da Sala / Estacao:", 652, 10);
-            _txtEstacao = AddTxt(pConfig, "SALA_ERGO_01", 652, 30, 224);
+            _txtEstacao = AddTxt(pConfig, ErgoPCConstants.DefaultEstacaoId, 652, 30, 224);
 
             AddLbl(pConfig, "Modo ECG Digital:", 14, 66);
             _cmbEcgModo = new ComboBox { Location = new Point(14, 86), Size = new Size(185, 26), DropDownStyle = ComboBoxStyle.DropDownList };
@@ -163,7 +163,7 @@ namespace Minedor.WelreTec.ErgoPC13
             // Only serial ECG modes use a COM port, so the ECG port combo is disabled for any mode
             // whose normalized name does not start with SERIAL.
             _cmbEcgModo.SelectedIndexChanged += (s, e) => {
-                string m = ErgoPCConstants.NormalizeEcgModo(Convert.ToString(_cmbEcgModo.SelectedItem ?? "SERIAL_AUTO"));
+                string m = ErgoPCConstants.NormalizeEcgModo(Convert.ToString(_cmbEcgModo.SelectedItem ?? ErgoPCConstants.DefaultEcgModo));
                 _cmbEcgCom.Enabled = m.StartsWith("SERIAL", StringComparison.OrdinalIgnoreCase);
             };
             pConfig.Controls.Add(_cmbEcgModo);
@@ -436,12 +436,12 @@ namespace Minedor.WelreTec.ErgoPC13
         {
             return new InstallerExecutionOptions
             {
-                InstallDir = String.IsNullOrEmpty(_txtInstallDir.Text.Trim()) ? "C:\\Minedor\\WelreTecErgoPC" : _txtInstallDir.Text.Trim(),
-                ServidorUrl = String.IsNullOrEmpty(_txtServidor.Text.Trim()) ? "http://192.168.15.198:8088" : _txtServidor.Text.Trim(),
-                EstacaoId = String.IsNullOrEmpty(_txtEstacao.Text.Trim()) ? "SALA_ERGO_01" : _txtEstacao.Text.Trim(),
-                EcgModo = ErgoPCConstants.NormalizeEcgModo(Convert.ToString(_cmbEcgModo.SelectedItem ?? "SERIAL_AUTO")),
+                InstallDir = String.IsNullOrEmpty(_txtInstallDir.Text.Trim()) ? ErgoPCConstants.DefaultInstallDir : _txtInstallDir.Text.Trim(),
+                ServidorUrl = String.IsNullOrEmpty(_txtServidor.Text.Trim()) ? ErgoPCConstants.DefaultServidorUrl : _txtServidor.Text.Trim(),
+                EstacaoId = String.IsNullOrEmpty(_txtEstacao.Text.Trim()) ? ErgoPCConstants.DefaultEstacaoId : _txtEstacao.Text.Trim(),
+                EcgModo = ErgoPCConstants.NormalizeEcgModo(Convert.ToString(_cmbEcgModo.SelectedItem ?? ErgoPCConstants.DefaultEcgModo)),
                 EcgCom = ErgoPCConstants.NormalizePortaCom(_cmbEcgCom.Text),
-                EsteiraModelo = Convert.ToString(_cmbEsteira.SelectedItem ?? "CENTURION_200"),
+                EsteiraModelo = Convert.ToString(_cmbEsteira.SelectedItem ?? ErgoPCConstants.DefaultEsteiraModelo),
                 EsteiraCom = ErgoPCConstants.NormalizePortaCom(_cmbEsteiraCom.Text),
                 InstallAgenteWelreTec = _chkAgente.Checked,
                 InstallDriverUsbEcg = _chkDriverUsb.Checked,
@@ -484,8 +484,8 @@ namespace Minedor.WelreTec.ErgoPC13
         /// </summary>
         private void ExecutarInstalacaoGui()
         {
-            string dir = String.IsNullOrEmpty(_txtInstallDir.Text.Trim()) ? "C:\\Minedor\\WelreTecErgoPC" : _txtInstallDir.Text.Trim();
-            string srv = String.IsNullOrEmpty(_txtServidor.Text.Trim()) ? "http://192.168.15.198:8088" : _txtServidor.Text.Trim();
+            string dir = String.IsNullOrEmpty(_txtInstallDir.Text.Trim()) ? ErgoPCConstants.DefaultInstallDir : _txtInstallDir.Text.Trim();
+            string srv = String.IsNullOrEmpty(_txtServidor.Text.Trim()) ? ErgoPCConstants.DefaultServidorUrl : _txtServidor.Text.Trim();
             // Without a finished audit, one is run synchronously on the UI thread here so the
             // checks below always have a report.
             ErgoPCAuditReport repAtual = _ultimoAudit ?? ErgoPCEnvironmentAuditor.Auditar(dir, srv);
@@ -640,7 +640,7 @@ namespace Minedor.WelreTec.ErgoPC13
         /// </summary>
         private void AbrirAgenteInstalado()
         {
-            string dir = String.IsNullOrEmpty(_txtInstallDir.Text.Trim()) ? "C:\\Minedor\\WelreTecErgoPC" : _txtInstallDir.Text.Trim();
+            string dir = String.IsNullOrEmpty(_txtInstallDir.Text.Trim()) ? ErgoPCConstants.DefaultInstallDir : _txtInstallDir.Text.Trim();
             string exePath = Path.Combine(dir, "WelreTecErgoPCBridge.exe");
             if (!File.Exists(exePath)) return;
             Process.Start(new ProcessStartInfo(exePath) { WorkingDirectory = dir });

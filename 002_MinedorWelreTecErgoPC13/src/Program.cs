@@ -87,7 +87,7 @@ namespace Minedor.WelreTec.ErgoPC13
 
             if (HasFlag(args, "--audit"))
             {
-                string installDir = GetArgValue(args, "--install-dir", @"C:\Minedor\WelreTecErgoPC");
+                string installDir = GetArgValue(args, "--install-dir", ErgoPCConstants.DefaultInstallDir);
                 // When these flags are absent, null is passed through and the auditor decides how
                 // to locate the server and the ini file.
                 string servidor = GetArgValue(args, "--servidor", null);
@@ -106,7 +106,7 @@ namespace Minedor.WelreTec.ErgoPC13
             if (HasFlag(args, "--silent") || HasFlag(args, "--elevated-apply"))
             {
                 InstallerExecutionOptions opts = new InstallerExecutionOptions();
-                opts.InstallDir = GetArgValue(args, "--install-dir", @"C:\Minedor\WelreTecErgoPC");
+                opts.InstallDir = GetArgValue(args, "--install-dir", ErgoPCConstants.DefaultInstallDir);
 
                 // Ler config existente como baseline — --silent sem flags de estacao
                 // nao deve zerar estacao_config.json.

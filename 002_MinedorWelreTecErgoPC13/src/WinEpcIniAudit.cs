@@ -28,11 +28,11 @@ namespace Minedor.WelreTec.ErgoPC13
             CaminhoArquivo = "";
             EcgPortaCom = "";
             VersaoEletroNum = -1;
-            EcgModoSugerido = "SERIAL_AUTO";
+            EcgModoSugerido = ErgoPCConstants.DefaultEcgModo;
             TipoErgometroNum = -1;
             ControleAutomatico = true;
             ModeloEsteiraRaw = "";
-            EsteiraModeloSugerido = "CENTURION_200";
+            EsteiraModeloSugerido = ErgoPCConstants.DefaultEsteiraModelo;
             EsteiraPortaCom = "";
         }
     }
