@@ -542,10 +542,10 @@ namespace Minedor.WelreTec.ErgoPC13
             int[] baseZero = new int[9];
             for (int k = 0; k < 9; k++)
             {
-                long suma = 0;
+                long soma = 0;
                 for (int j = 0; j < zero.Count; j++)
-                    suma += zero[j][k] - ErgoPCConstants.MicromedAdcMidpoint;
-                baseZero[k] = (int)(suma / zero.Count);
+                    soma += zero[j][k] - ErgoPCConstants.MicromedAdcMidpoint;
+                baseZero[k] = (int)(soma / zero.Count);
             }
 
             bool pingBase2;
@@ -574,43 +574,43 @@ namespace Minedor.WelreTec.ErgoPC13
 
             // 3 etapas: offset em zero, linha base e pulso de 1 mV.
             // A excursão aceita pode ser (nível - base) ou (-base - nível); senão usa o valor absoluto.
-            var offsetsDict = new System.Collections.Generic.Dictionary<string, int>();
-            var deltasDict = new System.Collections.Generic.Dictionary<string, int>();
+            var offsetsDict = new Dictionary<string, int>();
+            var deltasDict = new Dictionary<string, int>();
             for (int k = 0; k < 9; k++)
             {
                 string lead = ErgoPCConstants.PhysicalLeads9[k];
                 int offsetDc = baseZero[k];
-                long linhaBaseSuma = 0;
+                long linhaBaseSoma = 0;
                 for (int j = 0; j < baseline.Count; j++)
-                    linhaBaseSuma += baseline[j][k] - ErgoPCConstants.MicromedAdcMidpoint - offsetDc;
-                int linhaBase = baseline.Count > 0 ? (int)(linhaBaseSuma / baseline.Count) : 0;
+                    linhaBaseSoma += baseline[j][k] - ErgoPCConstants.MicromedAdcMidpoint - offsetDc;
+                int linhaBase = baseline.Count > 0 ? (int)(linhaBaseSoma / baseline.Count) : 0;
 
-                long cal1mvSuma = 0;
+                long cal1mvSoma = 0;
                 for (int j = 0; j < cal1mv.Count; j++)
-                    cal1mvSuma += cal1mv[j][k] - ErgoPCConstants.MicromedAdcMidpoint - offsetDc;
-                int nivel1mV = cal1mv.Count > 0 ? (int)(cal1mvSuma / cal1mv.Count) : 0;
+                    cal1mvSoma += cal1mv[j][k] - ErgoPCConstants.MicromedAdcMidpoint - offsetDc;
+                int nivel1mV = cal1mv.Count > 0 ? (int)(cal1mvSoma / cal1mv.Count) : 0;
 
                 // Either polarity of the pulse is accepted. Example: base 10 and level 210 gives
                 // +200 in range. Base 10 and level -210 gives -220, then -10 + 210 = 200, which is
                 // accepted. If neither falls in 100..400, |level - base| is used.
-                int restanteComoEsperadoMais1mV = nivel1mV - linhaBase;
-                int restanteComoEsperadoMenos1mV = -linhaBase - nivel1mV;
+                int deltaPulsoPositivo = nivel1mV - linhaBase;
+                int deltaPulsoNegativo = -linhaBase - nivel1mV;
                 int deltaAssinado;
-                if (restanteComoEsperadoMais1mV >= 100 && restanteComoEsperadoMais1mV <= 400)
-                    deltaAssinado = restanteComoEsperadoMais1mV;
-                else if (restanteComoEsperadoMenos1mV >= 100 && restanteComoEsperadoMenos1mV <= 400)
-                    deltaAssinado = restanteComoEsperadoMenos1mV;
+                if (deltaPulsoPositivo >= 100 && deltaPulsoPositivo <= 400)
+                    deltaAssinado = deltaPulsoPositivo;
+                else if (deltaPulsoNegativo >= 100 && deltaPulsoNegativo <= 400)
+                    deltaAssinado = deltaPulsoNegativo;
                 else
-                    deltaAssinado = System.Math.Abs(nivel1mV - linhaBase);
-                int deltaAbsoluto = System.Math.Abs(deltaAssinado);
+                    deltaAssinado = Math.Abs(nivel1mV - linhaBase);
+                int deltaAbsoluto = Math.Abs(deltaAssinado);
 
                 // A channel passes only with a 100..400 count pulse and both offset and baseline
                 // within ±200 counts; any failure replaces its delta with the nominal 200 and
                 // marks the whole run as failed.
                 bool aprovado = deltaAbsoluto >= 100 && deltaAbsoluto <= 400
-                    && System.Math.Abs(offsetDc) <= 200
-                    && System.Math.Abs(linhaBase) <= 200;
-                int deltaEfetivo = aprovado ? deltaAssinado : 200;
+                    && Math.Abs(offsetDc) <= 200
+                    && Math.Abs(linhaBase) <= 200;
+                int deltaEfetivo = aprovado ? deltaAssinado : ErgoPCConstants.MicromedNominalDelta1mV;
                 if (!aprovado) baseOk = false;
 
                 offsetsDict[lead] = offsetDc;
@@ -623,7 +623,7 @@ namespace Minedor.WelreTec.ErgoPC13
                 info.Delta1mVEfetivo = deltaEfetivo;
                 // µV per count for a 1000 µV pulse, e.g. delta 200 gives 5.0, the same scale the
                 // simulators use.
-                info.UvPorLsb = System.Math.Round(1000.0 / System.Math.Abs(deltaEfetivo), 4);
+                info.UvPorLsb = Math.Round(1000.0 / Math.Abs(deltaEfetivo), 4);
                 info.Aprovado = aprovado;
                 r.Canais.Add(info);
             }
@@ -714,10 +714,10 @@ namespace Minedor.WelreTec.ErgoPC13
             int[] offsets = new int[9];
             for (int k = 0; k < 9; k++)
             {
-                long suma = 0;
+                long soma = 0;
                 for (int j = 0; j < zero.Count; j++)
-                    suma += zero[j][k] - ErgoPCConstants.MicromedAdcMidpoint;
-                offsets[k] = (int)(suma / zero.Count);
+                    soma += zero[j][k] - ErgoPCConstants.MicromedAdcMidpoint;
+                offsets[k] = (int)(soma / zero.Count);
             }
 
             AguardarHandshakePing(driver, 1.2);
@@ -740,33 +740,33 @@ namespace Minedor.WelreTec.ErgoPC13
 
             // 3 etapas: offset em zero, linha base sem pulso e pulso de 1 mV.
             // A excursão aceita é (-base - nível); fora da faixa usa |nível - base|.
-            var offsetsDict = new System.Collections.Generic.Dictionary<string, int>();
-            var deltasDict = new System.Collections.Generic.Dictionary<string, int>();
+            var offsetsDict = new Dictionary<string, int>();
+            var deltasDict = new Dictionary<string, int>();
             for (int k = 0; k < 9; k++)
             {
                 string lead = ErgoPCConstants.PhysicalLeads9[k];
                 int offsetDc = offsets[k];
-                long baseSuma = 0;
+                long baseSoma = 0;
                 for (int j = 0; j < baseline.Count; j++)
-                    baseSuma += baseline[j][k] - ErgoPCConstants.MicromedAdcMidpoint - offsetDc;
-                int baselineMedio = baseline.Count > 0 ? (int)(baseSuma / baseline.Count) : 0;
+                    baseSoma += baseline[j][k] - ErgoPCConstants.MicromedAdcMidpoint - offsetDc;
+                int baselineMedio = baseline.Count > 0 ? (int)(baseSoma / baseline.Count) : 0;
 
-                long calSuma = 0;
+                long calSoma = 0;
                 for (int j = 0; j < cal1mv.Count; j++)
-                    calSuma += cal1mv[j][k] - ErgoPCConstants.MicromedAdcMidpoint - offsetDc;
-                int calMedio = cal1mv.Count > 0 ? (int)(calSuma / cal1mv.Count) : 0;
+                    calSoma += cal1mv[j][k] - ErgoPCConstants.MicromedAdcMidpoint - offsetDc;
+                int calMedio = cal1mv.Count > 0 ? (int)(calSoma / cal1mv.Count) : 0;
                 // The expected excursion is -base - level. Example: base 5 and level -205 gives
                 // 200. Base 5 and level 205 gives -210, which is out of range, so |205 - 5| = 200
                 // is used. The value is always non-negative when it reaches the checks.
                 int deltaAssinado = -baselineMedio - calMedio;
                 int deltaAbsoluto = deltaAssinado < 100 || deltaAssinado > 400
-                    ? System.Math.Abs(calMedio - baselineMedio)
+                    ? Math.Abs(calMedio - baselineMedio)
                     : deltaAssinado;
                 bool aprovado = deltaAbsoluto >= 100 && deltaAbsoluto <= 400
-                    && System.Math.Abs(offsetDc) <= 200
-                    && System.Math.Abs(baselineMedio) <= 200;
+                    && Math.Abs(offsetDc) <= 200
+                    && Math.Abs(baselineMedio) <= 200;
                 // Failed channels fall back to 200 counts, so UvPorLsb below is 5.0 for them.
-                int deltaEfetivo = aprovado ? deltaAbsoluto : 200;
+                int deltaEfetivo = aprovado ? deltaAbsoluto : ErgoPCConstants.MicromedNominalDelta1mV;
                 if (!aprovado) baseOk = false;
 
                 offsetsDict[lead] = offsetDc;
@@ -777,7 +777,7 @@ namespace Minedor.WelreTec.ErgoPC13
                 info.BaselinePosZero = baselineMedio;
                 info.Pulso1mVRaw = deltaAbsoluto;
                 info.Delta1mVEfetivo = deltaEfetivo;
-                info.UvPorLsb = System.Math.Round(1000.0 / deltaEfetivo, 4);
+                info.UvPorLsb = Math.Round(1000.0 / deltaEfetivo, 4);
                 info.Aprovado = aprovado;
                 r.Canais.Add(info);
             }
