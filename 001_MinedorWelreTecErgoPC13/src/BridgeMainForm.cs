@@ -89,7 +89,7 @@ namespace Minedor.WelreTec.ErgoPC13
         // Stats e Logs
         private Label _lblStats;
         private Button _btnAuditar;
-        private Button _btnTestarUsb;
+        private Button _btnTestarEcg;
         private Button _btnPonte;
         private Button _btnSimular;
         private Button _btnEmergenciaEsteira;
@@ -272,7 +272,7 @@ namespace Minedor.WelreTec.ErgoPC13
             // Each button hands off to a method that works on a pool or worker thread;
             // AtualizarBotoesRodando later enables or disables them as runs start and end.
             _btnAuditar = CriarBotao(pnlBtn, "Auditar", Color.FromArgb(51, 65, 85), 82); _btnAuditar.Click += delegate { ExecutarAuditoriaAsync(); };
-            _btnTestarUsb = CriarBotao(pnlBtn, "Testar ECG", Color.FromArgb(3, 105, 161), 96); _btnTestarUsb.Click += delegate { IniciarLiveLocalAsync(); };
+            _btnTestarEcg = CriarBotao(pnlBtn, "Testar ECG", Color.FromArgb(3, 105, 161), 96); _btnTestarEcg.Click += delegate { IniciarLiveLocalAsync(); };
             _btnPonte = CriarBotao(pnlBtn, "Iniciar Ponte LAN -> WelreTec", Color.FromArgb(5, 150, 105), 174); _btnPonte.Click += delegate { AlternarPonteLan(); };
             _btnSimular = CriarBotao(pnlBtn, "Loopback (5s)", Color.FromArgb(124, 58, 237), 102); _btnSimular.Click += delegate { IniciarSimulacaoLanAsync(); };
             // Disabled at start; AtualizarBotoesRodando enables it only while a bridge run is
@@ -535,7 +535,7 @@ namespace Minedor.WelreTec.ErgoPC13
             // Set here so _rodando only ever changes on the UI thread, in step with the buttons.
             _rodando = emExecucao;
             _btnAuditar.Enabled = !emExecucao;
-            _btnTestarUsb.Enabled = !emExecucao;
+            _btnTestarEcg.Enabled = !emExecucao;
             _btnSimular.Enabled = !emExecucao;
             _btnPonte.Text = (emExecucao && ehPonte) ? "Parar e Liberar ECG" : "Iniciar Ponte LAN -> WelreTec";
             _btnPonte.BackColor = (emExecucao && ehPonte) ? Color.FromArgb(220, 38, 38) : Color.FromArgb(5, 150, 105);
@@ -791,8 +791,8 @@ namespace Minedor.WelreTec.ErgoPC13
                         {
                             // Suggested values apply only when they match a list item, and ports
                             // are filled only where the user had left them blank.
-                            int pmI = _cmbEcgModo.Items.IndexOf(rep.WinEpcIni.EcgModoSugerido);
-                            if (pmI >= 0) _cmbEcgModo.SelectedIndex = pmI;
+                            int iEcg = _cmbEcgModo.Items.IndexOf(rep.WinEpcIni.EcgModoSugerido);
+                            if (iEcg >= 0) _cmbEcgModo.SelectedIndex = iEcg;
                             if (string.IsNullOrEmpty(prevEcg) && !string.IsNullOrEmpty(rep.WinEpcIni.EcgPortaCom)) _cmbEcgCom.Text = rep.WinEpcIni.EcgPortaCom;
 
                             int iEst = _cmbEsteira.Items.IndexOf(rep.WinEpcIni.EsteiraModeloSugerido);
@@ -804,8 +804,8 @@ namespace Minedor.WelreTec.ErgoPC13
                             // is known to be empty here.
                             if (string.IsNullOrEmpty(_cmbEsteiraCom.Text.Trim()) && rep.ErgoControlRegistry != null && rep.ErgoControlRegistry.Encontrado)
                             {
-                                int eIt = _cmbEsteira.Items.IndexOf(rep.ErgoControlRegistry.EsteiraModeloSugerido);
-                                if (eIt >= 0) _cmbEsteira.SelectedIndex = eIt;
+                                int iEstReg = _cmbEsteira.Items.IndexOf(rep.ErgoControlRegistry.EsteiraModeloSugerido);
+                                if (iEstReg >= 0) _cmbEsteira.SelectedIndex = iEstReg;
                                 if (!string.IsNullOrEmpty(rep.ErgoControlRegistry.PortaCom)) _cmbEsteiraCom.Text = rep.ErgoControlRegistry.PortaCom;
                             }
                             AtualizarEstadoCampoComEcg();
@@ -816,11 +816,11 @@ namespace Minedor.WelreTec.ErgoPC13
                             // mode switches to SOMENTE_ERGOMETRO if the list contains it.
                             if (rep.DispositivosUsbEcgConectados.Count == 0)
                             {
-                                int soI = _cmbEcgModo.Items.IndexOf("SOMENTE_ERGOMETRO");
-                                if (soI >= 0) _cmbEcgModo.SelectedIndex = soI;
+                                int iSomenteErgo = _cmbEcgModo.Items.IndexOf("SOMENTE_ERGOMETRO");
+                                if (iSomenteErgo >= 0) _cmbEcgModo.SelectedIndex = iSomenteErgo;
                             }
-                            int eIt = _cmbEsteira.Items.IndexOf(rep.ErgoControlRegistry.EsteiraModeloSugerido);
-                            if (eIt >= 0) _cmbEsteira.SelectedIndex = eIt;
+                            int iEstReg = _cmbEsteira.Items.IndexOf(rep.ErgoControlRegistry.EsteiraModeloSugerido);
+                            if (iEstReg >= 0) _cmbEsteira.SelectedIndex = iEstReg;
                             if (string.IsNullOrEmpty(prevEsteira) && !string.IsNullOrEmpty(rep.ErgoControlRegistry.PortaCom)) _cmbEsteiraCom.Text = rep.ErgoControlRegistry.PortaCom;
                             AtualizarEstadoCampoComEcg();
                         }

@@ -56,23 +56,23 @@ namespace Minedor.WelreTec.ErgoPC13
 
         public static string MontarPayloadJson(BridgeRunOptions opt, string serialUsb, string rawFramesZ64, ResultadoCalibracao1mV calPendente, string esteiraTelemetriaJson)
         {
-            string emFinal = ErgoPCConstants.NormalizeEcgModo(opt.EcgModo);
+            string ecgModo = ErgoPCConstants.NormalizeEcgModo(opt.EcgModo);
             string comEcg = ErgoPCConstants.NormalizePortaCom(opt.EcgCom);
-            string comEt = ErgoPCConstants.NormalizePortaCom(opt.EsteiraCom);
+            string comEsteira = ErgoPCConstants.NormalizePortaCom(opt.EsteiraCom);
             
-            string ehUsb20b = opt.EhSomenteErgometro ? "SOMENTE_ERGOMETRO" : (opt.EhSerial ? "SERIAL_14B_300HZ" : "USB_20B_600HZ");
+            string formatoQuadro = opt.EhSomenteErgometro ? "SOMENTE_ERGOMETRO" : (opt.EhSerial ? "SERIAL_14B_300HZ" : "USB_20B_600HZ");
 
             StringBuilder payload = new StringBuilder(1024);
             payload.Append("{");
             payload.AppendFormat("\"estacao_id\":{0},", MiniJsonHelper.Q(opt.EstacaoId));
             payload.AppendFormat("\"versao_agente\":{0},", MiniJsonHelper.Q(ErgoPCConstants.VersaoPacote));
             payload.AppendFormat("\"auto_update_ativo\":{0},", MiniJsonHelper.B(opt.AutoUpdateLan));
-            payload.AppendFormat("\"ecg_modo\":{0},", MiniJsonHelper.Q(emFinal));
+            payload.AppendFormat("\"ecg_modo\":{0},", MiniJsonHelper.Q(ecgModo));
             payload.AppendFormat("\"ecg_porta_com\":{0},", string.IsNullOrEmpty(comEcg) ? "null" : MiniJsonHelper.Q(comEcg));
-            payload.AppendFormat("\"versao_eletro\":{0},", MiniJsonHelper.Q(emFinal));
-            payload.AppendFormat("\"formato_quadro\":{0},", MiniJsonHelper.Q(ehUsb20b));
+            payload.AppendFormat("\"versao_eletro\":{0},", MiniJsonHelper.Q(ecgModo));
+            payload.AppendFormat("\"formato_quadro\":{0},", MiniJsonHelper.Q(formatoQuadro));
             payload.AppendFormat("\"esteira_modelo\":{0},", MiniJsonHelper.Q(ErgoPCConstants.NormalizeEsteiraModelo(opt.EsteiraModelo)));
-            payload.AppendFormat("\"esteira_porta_com\":{0},", string.IsNullOrEmpty(comEt) ? "null" : MiniJsonHelper.Q(comEt));
+            payload.AppendFormat("\"esteira_porta_com\":{0},", string.IsNullOrEmpty(comEsteira) ? "null" : MiniJsonHelper.Q(comEsteira));
             payload.AppendFormat("\"serial_usb\":{0},", MiniJsonHelper.Q(serialUsb ?? ""));
             payload.AppendFormat("\"raw_frames_z64\":{0}", MiniJsonHelper.Q(rawFramesZ64));
 
@@ -85,10 +85,10 @@ namespace Minedor.WelreTec.ErgoPC13
             {
                 payload.Append(",\"offsets_dc\":{");
                 int off = 0;
-                foreach (KeyValuePair<string, int> off_e in calPendente.OffsetsDc)
+                foreach (KeyValuePair<string, int> par in calPendente.OffsetsDc)
                 {
                     if (off > 0) payload.Append(",");
-                    payload.AppendFormat("{0}:{1}", MiniJsonHelper.Q(off_e.Key), off_e.Value);
+                    payload.AppendFormat("{0}:{1}", MiniJsonHelper.Q(par.Key), par.Value);
                     off++;
                 }
                 payload.Append("}");
@@ -98,10 +98,10 @@ namespace Minedor.WelreTec.ErgoPC13
             {
                 payload.Append(",\"deltas_1mv\":{");
                 int off = 0;
-                foreach (KeyValuePair<string, int> off_e in calPendente.Deltas1mV)
+                foreach (KeyValuePair<string, int> par in calPendente.Deltas1mV)
                 {
                     if (off > 0) payload.Append(",");
-                    payload.AppendFormat("{0}:{1}", MiniJsonHelper.Q(off_e.Key), off_e.Value);
+                    payload.AppendFormat("{0}:{1}", MiniJsonHelper.Q(par.Key), par.Value);
                     off++;
                 }
                 payload.Append("}");

@@ -45,8 +45,8 @@ namespace Minedor.WelreTec.ErgoPC13
             if (frames.Count != 1 || parser.BytesDescartadosResync != ruido.Length) { log("[ERRO] Falha no resync de 20 bytes."); return 1; }
 
             int[] leads = frames[0].LeadsUv13;
-            int[] calibrations = new int[] { 0, 1, 12, 6, 7, 8, 9, 10, 11 };
-            for (int k = 0; k < calibrations.Length; k++) { if (Math.Abs(leads[calibrations[k]] - 1000) > 5) { log("[ERRO] Divergencia na calibracao Q20 1mV."); return 1; } }
+            int[] indicesLeadsFisicos = new int[] { 0, 1, 12, 6, 7, 8, 9, 10, 11 };
+            for (int k = 0; k < indicesLeadsFisicos.Length; k++) { if (Math.Abs(leads[indicesLeadsFisicos[k]] - 1000) > 5) { log("[ERRO] Divergencia na calibracao Q20 1mV."); return 1; } }
             if (Math.Abs(leads[2] - (leads[1] - leads[0])) > 1 || Math.Abs(leads[3] - (-((leads[0] + leads[1]) / 2))) > 2 || Math.Abs(leads[4] - (leads[0] - (leads[1] / 2))) > 2 || Math.Abs(leads[5] - (leads[1] - (leads[0] / 2))) > 2) { log("[ERRO] Identidades Einthoven/Goldberger violadas."); return 1; }
             log("  [OK] 1. Parser 20 bytes [0x55, 0xAA], resync, ganho Q20 (1mV->1000uV) e 13 derivacoes (DI..V6+CM5).");
 
@@ -86,7 +86,7 @@ namespace Minedor.WelreTec.ErgoPC13
                     log(string.Format("[ERRO] Falha no resync/auto-deteccao Serial 14B ({0}): frames={1}, det={2}, disc={3}", ver, framesSerial.Count, pSerial.VersaoDetectada, pSerial.BytesDescartadosResync)); return 1;
                 }
                 int[] leadsS = framesSerial[0].LeadsUv13;
-                for (int k = 0; k < calibrations.Length; k++) { if (Math.Abs(leadsS[calibrations[k]] - 1000) > 5) { log("[ERRO] Divergencia na calibracao Q20 1mV Serial (" + ver + ")."); return 1; } }
+                for (int k = 0; k < indicesLeadsFisicos.Length; k++) { if (Math.Abs(leadsS[indicesLeadsFisicos[k]] - 1000) > 5) { log("[ERRO] Divergencia na calibracao Q20 1mV Serial (" + ver + ")."); return 1; } }
 
                 int[] rawSatS = (int[])rawTest.Clone(); rawSatS[4] = 4095; rawSatS[2] = 0;
                 int pktSat = (ver == "V22") ? 0 : 0x0F;
@@ -140,14 +140,14 @@ namespace Minedor.WelreTec.ErgoPC13
             }
 
             EsteiraLocalController ctrlSim = new EsteiraLocalController();
-            string stSlot;
+            string stEsteira;
             int tickSim;
             string stopLan;
             using (ctrlSim)
             {
-                if (!ctrlSim.Conectar("CENTURION_200", "", true, out stSlot))
+                if (!ctrlSim.Conectar("CENTURION_200", "", true, out stEsteira))
                 {
-                    log("  [FALHA] Nao foi possivel conectar simulador de esteira: " + stSlot); return 6;
+                    log("  [FALHA] Nao foi possivel conectar simulador de esteira: " + stEsteira); return 6;
                 }
                 ctrlSim.AplicarComandoServidorJson(
                     "{\"cmd_seq\":1,\"acao\":\"INICIAR\",\"velocidade_kmh\":2.7,\"inclinacao_pct\":10.5,\"em_marcha\":true}",
@@ -158,7 +158,7 @@ namespace Minedor.WelreTec.ErgoPC13
                 stopLan = MiniJsonHelper.ExtractSubObject(
                     "{\"ok\":true,\"esteira_comando\":{\"cmd_seq\":2,\"acao\":\"EMERGENCIA\",\"emergencia\":true,\"motivo\":\"Teste C#\"}}",
                     "esteira_comando");
-                ctrlSim.AplicarComandoServidorJson(stopLan, out stSlot);
+                ctrlSim.AplicarComandoServidorJson(stopLan, out stEsteira);
                 if (!ctrlSim.EmergenciaAtiva || ctrlSim.UltimoTxHex != "02 54 00")
                 {
                     log("  [FALHA] Emergencia LAN na esteira simulada nao gravou frame 02 54 00."); return 6;
@@ -184,29 +184,28 @@ namespace Minedor.WelreTec.ErgoPC13
 
             byte[] leftoverCg;
             int discardedCg;
-            List<CicloRxFrame> noAndar = EsteiraProtocolEngine.DecodificarRxCicloergometro(
+            List<CicloRxFrame> framesIncompletos = EsteiraProtocolEngine.DecodificarRxCicloergometro(
                 System.Text.Encoding.ASCII.GetBytes("xxB06"), "INBRAMED_CG04", "CARGA", out leftoverCg, out discardedCg);
-            System.Collections.Generic.List<byte> pacoteCg = new System.Collections.Generic.List<byte>();
+            List<byte> pacoteCg = new List<byte>();
             pacoteCg.AddRange(leftoverCg);
             pacoteCg.AddRange(System.Text.Encoding.ASCII.GetBytes("2125"));
-            byte[] pacoteBytes = pacoteCg.ToArray();
-            List<CicloRxFrame> comAndar = EsteiraProtocolEngine.DecodificarRxCicloergometro(
-                pacoteBytes, "INBRAMED_CG04", "CARGA", out byte[] leftoverAfter, out int discardedAfter);
-            if (noAndar.Count != 0 || comAndar.Count != 1 ||
-                (int)Math.Round(comAndar[0].Rpm) != 62 || (int)Math.Round(comAndar[0].PotenciaWatts) != 125 ||
-                comAndar[0].FaixaCadenciaRpm != "FAIXA_IDEAL")
+            List<CicloRxFrame> framesRemontados = EsteiraProtocolEngine.DecodificarRxCicloergometro(
+                pacoteCg.ToArray(), "INBRAMED_CG04", "CARGA", out byte[] leftoverAfter, out int discardedAfter);
+            if (framesIncompletos.Count != 0 || framesRemontados.Count != 1 ||
+                (int)Math.Round(framesRemontados[0].Rpm) != 62 || (int)Math.Round(framesRemontados[0].PotenciaWatts) != 125 ||
+                framesRemontados[0].FaixaCadenciaRpm != "FAIXA_IDEAL")
             {
                 log("  [FALHA] Decodificacao/remontagem RX B<RRR><CCC> da Ciclomaca divergiu."); return 6;
             }
 
             EsteiraLocalController cicloSim = new EsteiraLocalController();
-            string stCicloSlot, stCicloCmd;
+            string stCiclo, stCicloCmd;
             int cicloTick;
             using (cicloSim)
             {
-                if (!cicloSim.Conectar("INBRAMED_CG04", "COM3", true, out stCicloSlot))
+                if (!cicloSim.Conectar("INBRAMED_CG04", "COM3", true, out stCiclo))
                 {
-                    log("  [FALHA] Nao foi possivel conectar simulador de Ciclomaca: " + stCicloSlot); return 6;
+                    log("  [FALHA] Nao foi possivel conectar simulador de Ciclomaca: " + stCiclo); return 6;
                 }
                 cicloSim.AplicarComandoServidorJson(
                     "{\"cmd_seq\":1,\"acao\":\"INICIAR\",\"em_marcha\":true,\"carga_watts\":75,\"rpm_simulado\":60}",
@@ -384,7 +383,7 @@ namespace Minedor.WelreTec.ErgoPC13
                 while ((DateTime.UtcNow - t0).TotalSeconds < dur)
                 {
                     if (stopEvent != null && stopEvent.WaitOne(0)) break;
-                    int hid; int rxQ = driver.CheckRxQueue(out hid);
+                    int status; int rxQ = driver.CheckRxQueue(out status);
                     int bytesReq = (rxQ > 0) ? Math.Max(280, Math.Min(16384, rxQ)) : (serial ? 420 : 600);
                     byte[] rb = driver.Read(bytesReq, 100);
                     if (rb != null && rb.Length > 0)
@@ -393,9 +392,9 @@ namespace Minedor.WelreTec.ErgoPC13
                         if (fs.Count > 0)
                         {
                             qpsCounter += fs.Count;
-                            bool fhSat = false;
-                            for (int i = 0; i < fs.Count; i++) { DecodedErgoPCFrame f = fs[i]; int q = f.LeadsUv13[12]; if (q < minCm5) minCm5 = q; if (q > maxCm5) maxCm5 = q; if (f.SaturacaoAtiva) fhSat = true; }
-                            if (fhSat && satRecoveryTicks == 0) { satRecoveryTicks = modelHz * 9; try { driver.Write(ErgoPCConstants.CmdSatRecovery, 150); } catch { } }
+                            bool hasSat = false;
+                            for (int i = 0; i < fs.Count; i++) { DecodedErgoPCFrame f = fs[i]; int q = f.LeadsUv13[12]; if (q < minCm5) minCm5 = q; if (q > maxCm5) maxCm5 = q; if (f.SaturacaoAtiva) hasSat = true; }
+                            if (hasSat && satRecoveryTicks == 0) { satRecoveryTicks = modelHz * 9; try { driver.Write(ErgoPCConstants.CmdSatRecovery, 150); } catch { } }
                             else if (satRecoveryTicks > 0) { satRecoveryTicks = Math.Max(0, satRecoveryTicks - fs.Count); if (satRecoveryTicks == 0) { try { driver.Write(ErgoPCConstants.CmdSatNormal, 150); } catch { } } }
                         }
                     }
@@ -538,22 +537,21 @@ namespace Minedor.WelreTec.ErgoPC13
                 long framesTx = 0;
                 List<byte> acquisitionBuffer = new List<byte>(4096);
 
-                string portaEsteiraForce = ErgoPCConstants.NormalizePortaCom(opt.EsteiraCom);
                 if (opt.Simular)
                 {
-                    controller.Conectar(modeloEsteira, portaEsteiraForce, true, out string stSim);
+                    controller.Conectar(modeloEsteira, comEsteira, true, out string stSim);
                     log(string.Format("[*] Controlador de esteira simulado ativo: modelo={0}", modeloEsteira));
                 }
-                else if (modeloEsteira != "MANUAL" && !string.IsNullOrEmpty(portaEsteiraForce))
+                else if (modeloEsteira != "MANUAL" && !string.IsNullOrEmpty(comEsteira))
                 {
-                    if (!controller.Conectar(modeloEsteira, portaEsteiraForce, false, out string stSer))
+                    if (!controller.Conectar(modeloEsteira, comEsteira, false, out string stSer))
                     {
-                        log(string.Format("[AVISO ESTEIRA] Falha ao abrir {0} ({1}): {2}. Fallback para MANUAL.", portaEsteiraForce, modeloEsteira, stSer));
+                        log(string.Format("[AVISO ESTEIRA] Falha ao abrir {0} ({1}): {2}. Fallback para MANUAL.", comEsteira, modeloEsteira, stSer));
                         controller.Conectar("MANUAL", "", false, out _);
                     }
                     else
                     {
-                        log(string.Format("[*] Hardware da esteira conectado na estacao '{0}': {1} @ {2}", opt.EstacaoId, modeloEsteira, portaEsteiraForce));
+                        log(string.Format("[*] Hardware da esteira conectado na estacao '{0}': {1} @ {2}", opt.EstacaoId, modeloEsteira, comEsteira));
                     }
                 }
                 else
@@ -595,7 +593,7 @@ namespace Minedor.WelreTec.ErgoPC13
                     }
                     else
                     {
-                        int hid; int rxQ = driver.CheckRxQueue(out hid);
+                        int status; int rxQ = driver.CheckRxQueue(out status);
                         int bytesReq = (rxQ > 0) ? Math.Max(bytesPerBatch, Math.Min(16384, rxQ)) : bytesPerBatch;
                         byte[] rb = driver.Read(bytesReq, 100);
                         if (rb != null && rb.Length > 0) acquisitionBuffer.AddRange(rb);
@@ -642,9 +640,9 @@ namespace Minedor.WelreTec.ErgoPC13
                         string esteiraCmdJson = MiniJsonHelper.ExtractSubObject(resp, "esteira_comando");
                         if (!string.IsNullOrEmpty(esteiraCmdJson))
                         {
-                            if (controller.AplicarComandoServidorJson(esteiraCmdJson, out string msgSteClient))
+                            if (controller.AplicarComandoServidorJson(esteiraCmdJson, out string msgEsteira))
                             {
-                                log("  [ERGOMETRO] " + msgSteClient);
+                                log("  [ERGOMETRO] " + msgEsteira);
                             }
                         }
 
