@@ -328,7 +328,7 @@ namespace Minedor.WelreTec.ErgoPC13
 
                 File.WriteAllBytes(stagingDownloadName, data);
 
-                // Validação prévia antipreguiça: self-test antes do troca
+                // Validação prévia: self-test antes da troca
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = stagingDownloadName;
                 psi.Arguments = "--self-test";

@@ -223,7 +223,7 @@ namespace Minedor.WelreTec.ErgoPC13
                 string desk = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 // Quietly does nothing when there is no desktop folder to put the shortcut in.
                 if (string.IsNullOrEmpty(desk) || !Directory.Exists(desk)) return;
-                string lnk = Path.Combine(desk, "WelreTec - Ponte Sala Ergometria.lnk");
+                string lnk = Path.Combine(desk, ErgoPCConstants.ShortcutName);
 
                 Type shellType = Type.GetTypeFromProgID("WScript.Shell");
                 if (shellType == null) { log("  [AVISO] WScript.Shell indisponivel; atalho ignorado."); return; }
@@ -279,10 +279,10 @@ namespace Minedor.WelreTec.ErgoPC13
                 File.WriteAllText(hostsPath, sb.ToString(), Encoding.Default);
 
                 // Flush DNS Resolver Cache
-                string outX;
+                string saidaFlushDns;
                 // The exit code of the DNS cache flush is ignored. Success is logged once the file
                 // write has succeeded.
-                RunProcessCapture("ipconfig.exe", "/flushdns", out outX);
+                RunProcessCapture("ipconfig.exe", "/flushdns", out saidaFlushDns);
                 log(string.Format("  [OK] Rota LAN {0} -> {1} adicionada ao hosts e cache DNS limpo.", "ponte-lan.clinica.example", ErgoPCConstants.HostsIpLan));
                 return true;
             }
@@ -435,7 +435,7 @@ namespace Minedor.WelreTec.ErgoPC13
                     EncerrarAgenteWelreTecEmExecucao(log);
 
                     // Erro claro se o EXE principal ainda estiver bloqueado.
-                    string fsExe = Path.Combine(opt.InstallDir, "WelreTecErgoPCBridge.exe");
+                    string exePrincipal = Path.Combine(opt.InstallDir, "WelreTecErgoPCBridge.exe");
                     for (int i = 0; i < entries.Count; i++)
                     {
                         PakEntryMeta e = entries[i];
@@ -452,7 +452,7 @@ namespace Minedor.WelreTec.ErgoPC13
                             // Only a failed write of the main agent executable is rewrapped with a
                             // message asking the user to close it. Other write errors are rethrown
                             // unchanged.
-                            if (string.Equals(dest, fsExe, StringComparison.OrdinalIgnoreCase))
+                            if (string.Equals(dest, exePrincipal, StringComparison.OrdinalIgnoreCase))
                                 throw new IOException(
                                     "Feche o WelreTecErgoPCBridge.exe antes de atualizar: " + ioex.Message, ioex);
                             throw;

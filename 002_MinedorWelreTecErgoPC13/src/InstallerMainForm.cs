@@ -374,13 +374,13 @@ namespace Minedor.WelreTec.ErgoPC13
                     {
                         _txtServidor.Text = rep.ConfigEstacaoAtual.ServidorUrl;
                         _txtEstacao.Text = rep.ConfigEstacaoAtual.EstacaoId;
-                        int iEM = _cmbEcgModo.Items.IndexOf(ErgoPCConstants.NormalizeEcgModo(rep.ConfigEstacaoAtual.EcgModo));
-                        if (iEM >= 0) _cmbEcgModo.SelectedIndex = iEM;
+                        int idxEcg = _cmbEcgModo.Items.IndexOf(ErgoPCConstants.NormalizeEcgModo(rep.ConfigEstacaoAtual.EcgModo));
+                        if (idxEcg >= 0) _cmbEcgModo.SelectedIndex = idxEcg;
                         // The editable combo takes a port that is not in its list, and a null
                         // saved port becomes empty.
                         _cmbEcgCom.Text = rep.ConfigEstacaoAtual.EcgPortaCom ?? "";
-                        int iEs = _cmbEsteira.Items.IndexOf(ErgoPCConstants.NormalizeEsteiraModelo(rep.ConfigEstacaoAtual.EsteiraModelo));
-                        if (iEs >= 0) _cmbEsteira.SelectedIndex = iEs;
+                        int idxEst = _cmbEsteira.Items.IndexOf(ErgoPCConstants.NormalizeEsteiraModelo(rep.ConfigEstacaoAtual.EsteiraModelo));
+                        if (idxEst >= 0) _cmbEsteira.SelectedIndex = idxEst;
                         _cmbEsteiraCom.Text = rep.ConfigEstacaoAtual.EsteiraPortaCom ?? "";
                         // Set directly because assigning an unchanged SelectedIndex does not raise
                         // SelectedIndexChanged, so the handler would not refresh the enabled

@@ -11,7 +11,6 @@ using System;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
-using Minedor.WelreTec.ErgoPC13;
 
 namespace Minedor.WelreTec.ErgoPC13
 {
