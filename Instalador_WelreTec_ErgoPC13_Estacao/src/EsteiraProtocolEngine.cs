@@ -579,8 +579,8 @@ namespace Minedor.WelreTec.ErgoPC13
                 codificada.Quadros.Add(new byte[] { 0x02, 0x52, (byte)((incRaw >> 8) & 0xFF), (byte)(incRaw & 0xFF) });
                 codificada.Quadros.Add(new byte[] { 0x02, 0x51, (byte)((velRaw >> 8) & 0xFF), (byte)(velRaw & 0xFF) });
                 codificada.NovoInbramedRaw = velRaw;
-                codificada.VelocidadeQuantizadaKmh = Math.Round(((double)velRaw) / 10.0, 1, MidpointRounding.AwayFromZero);
-                codificada.InclinacaoQuantizadaPct = Math.Round(((double)incRaw) / 10.0, 1, MidpointRounding.AwayFromZero);
+                codificada.VelocidadeQuantizadaKmh = Math.Round(velRaw / 10.0, 1, MidpointRounding.AwayFromZero);
+                codificada.InclinacaoQuantizadaPct = Math.Round(incRaw / 10.0, 1, MidpointRounding.AwayFromZero);
                 return codificada;
             }
 
@@ -638,8 +638,8 @@ namespace Minedor.WelreTec.ErgoPC13
                 // The reported speed comes from the step actually sent, not from the target. It is
                 // rounded to two decimals because fifteenths are not whole tenths: for example, KT
                 // raw 76 gives 5.07 km/h.
-                codificada.VelocidadeQuantizadaKmh = Math.Round(((double)frameRaw) / velocityFactor, 2, MidpointRounding.AwayFromZero);
-                codificada.InclinacaoQuantizadaPct = Math.Round(((double)incByte) / 2.0, 1, MidpointRounding.AwayFromZero);
+                codificada.VelocidadeQuantizadaKmh = Math.Round(frameRaw / velocityFactor, 2, MidpointRounding.AwayFromZero);
+                codificada.InclinacaoQuantizadaPct = Math.Round(incByte / 2.0, 1, MidpointRounding.AwayFromZero);
                 return codificada;
             }
 

@@ -80,8 +80,7 @@ namespace Minedor.WelreTec.ErgoPC13
             {
                 // The verification result becomes the process exit code, so the whole bundle check
                 // has one pass or fail outcome.
-                int verifCode = InstallerEngine.VerificarPacoteEmbarcado(delegate(string m) { Console.WriteLine(m); });
-                return verifCode;
+                return InstallerEngine.VerificarPacoteEmbarcado(delegate(string m) { Console.WriteLine(m); });
             }
 
             if (HasFlag(args, "--audit"))
